@@ -75,7 +75,36 @@ namespace EvvoMex
             catch (Exception e) { Registro.Escribir("Version nueva: no se ha podido mirar (" + e.Message + ")"); }
         }
 
+        // el mensaje del último Descargar que ha fallado
+        public static string Error;
+
         public static string Bajar(Func<bool> cancelado)
+        {
+            return Guardar(url => Red.Bytes(url, cancelado));
+        }
+
+        /// <summary>
+        /// Bajar con avance (hecho, total, bytes/s) y sin lanzar: null si falla, con el mensaje
+        /// en Error. Lo bajado a medias se queda para seguir la próxima vez.
+        /// </summary>
+        public static string Descargar(Action<long, long, double> avance)
+        {
+            string tmp = Path.Combine(Path.GetTempPath(), "EvvoMex-Actualizador-" + Nueva + ".exe");
+            try
+            {
+                Error = null;
+                return Guardar(url => { Red.Bajar(url, tmp, null, avance); return File.ReadAllBytes(tmp); });
+            }
+            catch (Exception e)
+            {
+                Error = Mensajes.Amigable(e);
+                Registro.Escribir("No se ha podido bajar la version nueva: " + e.Message);
+                return null;
+            }
+            finally { try { File.Delete(tmp); } catch { } }
+        }
+
+        static string Guardar(Func<string, byte[]> traer)
         {
             // A SHA-256 in hex is exactly 64 characters; any other length is rejected before
             // downloading.
@@ -84,7 +113,7 @@ namespace EvvoMex
             // A relative path is joined to the server root without a doubled slash.
             string url = Ruta.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? Ruta
                        : Config.Servidor + Ruta.TrimStart('/');
-            byte[] carga = Red.Bytes(url, cancelado);
+            byte[] carga = traer(url);
             // The size is checked first, so a truncated download fails with a clearer message than
             // a hash mismatch.
             if (carga.LongLength != Bytes)

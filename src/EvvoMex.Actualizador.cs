@@ -362,6 +362,27 @@ internal class Gps
             return hecho;
         }
 
+        // ¿Está el GPS en marcha, con los mapas abiertos? Si no se puede abrir en exclusiva un
+        // fichero de mapas, se le dice al cliente que apague el GPS y se para (true).
+        public static bool GpsEnMarcha(Gps g, IWin32Window dueno)
+        {
+            foreach (var m in new[] { g.Mapas8, g.Mapas9 })
+            {
+                if (string.IsNullOrEmpty(m) || !Directory.Exists(m)) continue;
+                foreach (var f in Directory.GetFiles(m))
+                    try { using (new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.None)) { } }
+                    catch (IOException ex)
+                    {
+                        Registro.Escribir("GPS en marcha: " + f + " esta en uso (" + ex.Message + ")");
+                        MessageBox.Show(dueno, "El GPS está usando sus mapas (" + Path.GetFileName(f) + ") y así no se pueden quitar.\n\n"
+                            + "Apaga el GPS, vuelve a encenderlo conectado al ordenador, espera a que salga en 'Este equipo' y prueba otra vez.",
+                            "EvvoMex - Actualizador de mapas", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        return true;
+                    }
+            }
+            return false;
+        }
+
         // la nota con las zonas que le quedan al GPS
         static void ApuntarZonas(Gps g)
         {

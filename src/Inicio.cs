@@ -93,8 +93,10 @@ namespace EvvoMex
                 try { raizW = Path.GetPathRoot(Path.GetFullPath(o.Carpeta)); }
                 catch (Exception x) { Registro.Escribir("Carpeta mala: " + x.Message); return 2; }
                 // Drive roots are compared without regard to case, so the Windows drive is refused
-                // however it is written.
-                if (string.Equals(raizW, Path.GetPathRoot(Environment.SystemDirectory), StringComparison.OrdinalIgnoreCase))
+                // however it is written. Where there is no Windows (Mono: SystemDirectory is "")
+                // there is no such drive to refuse.
+                if (Environment.SystemDirectory.Length > 0
+                    && string.Equals(raizW, Path.GetPathRoot(Environment.SystemDirectory), StringComparison.OrdinalIgnoreCase))
                 { Registro.Escribir("NO se toca la unidad de Windows"); return 2; }
                 if (Detector.Buscar(new System.Collections.Generic.List<string> { o.Carpeta }).Count == 0)
                 { Registro.Escribir("En " + o.Carpeta + " no veo ningun programa de GPS (SYS.TXT): no toco nada"); return 2; }

@@ -386,7 +386,7 @@ namespace EvvoMex {
         private void Arrancar() {
             InfoTecnica();
             vigia.Start();
-            Buscar(null, false);
+            Buscar(op.Carpeta, false);          // con /carpeta: solo esa; sin ella, las unidades extraíbles
         }
 
         // Vigila sola: si se enchufa el GPS lo detecta, y si se quita se avisa.

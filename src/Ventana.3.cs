@@ -479,6 +479,18 @@ namespace EvvoMex
             catch { PonerDato(6, "No se ha podido obtener este dato", null); }
         }
 
+        // Adónde van los mapas: lo corto (la carpeta dentro del GPS) para la línea de estado; la
+        // ruta entera queda en rutaEntera para la ayuda. Sin cambiar los mapas no van a ningún sitio.
+        private string ADondeVan()
+        {
+            rutaEntera = "";
+            if (gps == null || gps.Mapas8 == null || rbNada.Checked) return "";
+            rutaEntera = gps.Mapas8 + (hayTomTom && chkTomTom.Checked && gps.Mapas9 != null ? "\n" + gps.Mapas9 : "");
+            string corta = gps.Mapas8.StartsWith(gps.Raiz, StringComparison.OrdinalIgnoreCase)
+                ? gps.Mapas8.Substring(gps.Raiz.Length).TrimStart('\\', '/') : gps.Mapas8;
+            return " → " + corta;
+        }
+
         private void OfrecerBorrarDescargas()
         {
             // Only downloads still on disk are kept. With zero total bytes the button stays

@@ -84,16 +84,15 @@ namespace EvvoMex
                     // If the GPS program is running, nothing is removed and this dialog stays
                     // open.
                     if (QuitarPaises.GpsEnMarcha(gps, f)) return;
-                    string error = CarpetasSobrantes.Quitar(sobrantes, f);
+                    string error = CarpetasSobrantes.Quitar(sobrantes, null);
                     if (error != null) MessageBox.Show(f, error, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     f.Close();
                     // After removing folders, the GPS is read again in the background and the main
                     // window is rebuilt from that fresh reading before the folder screen is shown.
-                    Procesar(delegate { Gps g = Detector.Leer(gps.Raiz); string m = Detector.Mapas(g); string a = Detector.Apps(g); return new object[] { g, Detectar(g), m, a }; },
+                    Procesar(delegate { return Detector.Buscar(new List<string> { gps.Raiz })[0]; },
                         delegate(object res)
                         {
-                            object[] r = (object[])res;
-                            SetGps((Gps)r[0], (Detector.Estado)r[1], (string)r[2], (string)r[3]);
+                            Mostrar((Gps)res);
                             RevisarSobrantes();
                         });
                 };
@@ -134,7 +133,7 @@ namespace EvvoMex
                 foreach (ZonaEnGps z in lista.CheckedItems) marcadas.Add(z);
                 long suman = 0; foreach (ZonaEnGps z in marcadas) suman += z.Bytes;
                 if (QuitarPaises.GpsEnMarcha(gps, f)) return;
-                DialogResult ok = MessageBox.Show(f, "Se borran el mapa y los POI de: " + string.Join(", ", marcadas.Select(delegate(ZonaEnGps z) { return z.Nombre; }).ToArray())
+                DialogResult ok = MessageBox.Show(f, "Se borran el mapa y los POI de: " + string.Join(", ", marcadas.Select(delegate(ZonaEnGps z) { return z.Texto; }).ToArray())
                     + ".\nSe liberan " + Util.Tam(suman) + " y no se pueden recuperar (habría que bajarlos otra vez).\n\n¿Quitamos estos países?",
                     f.Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
                 if (ok != DialogResult.OK) return;
@@ -147,13 +146,14 @@ namespace EvvoMex
                 {
                     // The GPS is read again inside the worker so the removal works on the current
                     // state of the disk, not on the snapshot kept in gps.
-                    Gps fresco = Detector.Leer(gps.Raiz);
-                    ev.Result = QuitarPaises.Quitar(fresco, marcadas,
-                        delegate(int pct, string texto) { try { w.ReportProgress(pct, texto); } catch { } });
+                    Gps fresco = Detector.Buscar(new List<string> { gps.Raiz })[0];
+                    long liberado = QuitarPaises.Quitar(fresco, marcadas.Select(delegate(ZonaEnGps z) { return z.Id; }),
+                        delegate(long h, long t) { try { w.ReportProgress(Util.Pct(h, t), "Quitando: " + Util.Tam(h) + " de " + Util.Tam(t)); } catch { } });
+                    ev.Result = "Listo: se han liberado " + Util.Tam(liberado) + ".";
                 };
                 w.ProgressChanged += delegate(object sw, ProgressChangedEventArgs ev)
                 {
-                    barraF.Valor = ev.ProgressPercentage;
+                    barraF.Value = ev.ProgressPercentage;
                     estado.Text = (string)ev.UserState;
                 };
                 w.RunWorkerCompleted += delegate(object sw, RunWorkerCompletedEventArgs ev)
@@ -197,6 +197,16 @@ namespace EvvoMex
                 DatoEspacio(gps);
                 Recalcular();
             }
+        }
+
+        /// <summary>Hace lo lento en segundo plano y luego, ya en la ventana, lo que toca con su resultado.</summary>
+        async void Procesar(Func<object> enSegundoPlano, Action<object> alAcabar)
+        {
+            object res;
+            // A failure in the background part is logged and the UI part is skipped.
+            try { res = await System.Threading.Tasks.Task.Run(enSegundoPlano); }
+            catch (Exception e) { Registro.Escribir("Ha fallado el trabajo en segundo plano: " + Mensajes.Tecnico(e)); return; }
+            alAcabar(res);
         }
 
         /// <summary>Pantalla con las carpetas que ocupan sitio en el GPS y no las usa nadie: quitar a gusto.</summary>
@@ -256,7 +266,7 @@ namespace EvvoMex
                 BackgroundWorker w = new BackgroundWorker();
                 w.DoWork += delegate(object sw, DoWorkEventArgs ev)
                 {
-                    string p = CarpetasSobrantes.Quitar(marcadas);
+                    string p = CarpetasSobrantes.Quitar(marcadas, null);
                     // The error text becomes an exception so it arrives in ev.Error and is shown
                     // through Mensajes.Amigable like any other failure.
                     if (p != null) throw new ApplicationException(p);

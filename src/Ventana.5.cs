@@ -295,7 +295,7 @@ namespace EvvoMex
                         + "No desconectes el GPS ni apagues el ordenador hasta que ponga GPS ACTUALIZADO.\n\n¿Empezar?";
                     if (MessageBox.Show(this, msg, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
                 }
-                Lanzar();
+                ActualizarAhora();
                 return;
             }
 
@@ -373,20 +373,20 @@ namespace EvvoMex
                     + "No desconectes el GPS ni apagues el ordenador hasta que ponga GPS ACTUALIZADO.\n\n¿Empezar?";
                 if (MessageBox.Show(this, mision, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             }
-            Lanzar();
+            ActualizarAhora();
         }
 
         private void PrepararTarjeta()
         {
             act.Paso("Copiando los programas a la tarjeta " + tarjetaDestino + " (los mapas se bajan nuevos después)");
             var lleva = Tarjeta.Tamano(gps.Raiz, Tarjeta.EsMapasViejos);
-            long hecho = 0;
-            // The progress callback only keeps the last byte count for the log; cancelling is read
-            // through act.Cancelar while the copy runs.
-            Tarjeta.Clonar(gps.Raiz, tarjetaDestino, Tarjeta.EsMapasViejos, v => hecho = v, () => act.Cancelar);
+            var copia = new CopiaATarjeta { total = lleva, ventana = this };
+            // CopiaATarjeta adds up each copied file and reports it through act.Avance; cancelling
+            // is read through act.Cancelar while the copy runs.
+            Tarjeta.Clonar(gps.Raiz, tarjetaDestino, Tarjeta.EsMapasViejos, copia.Copiado, () => act.Cancelar);
             act.Paso("Dejando la tarjeta preparada (SDMMC)");
             var sys = Tarjeta.PonerSdmmc(tarjetaDestino);
-            Registro.Escribir("Clonado " + Util.Tam(hecho) + " a la tarjeta y " + sys + " SYS puestos en SDMMC");
+            Registro.Escribir("Clonado " + Util.Tam(copia.hecho) + " a la tarjeta y " + sys + " SYS puestos en SDMMC");
             // After cloning, the card is searched as if it were a GPS of its own, and the rest of
             // the update works on that one instead of the internal memory.
             var tarjetaGps = Detector.Buscar(new List<string> { tarjetaDestino });

@@ -472,12 +472,9 @@ namespace EvvoMex
 
             // Las zonas con mapas en el GPS, leidas del propio GPS.
             var g2 = gps;
-            var mapas2 = MapasDelGps.Leer(g2);
-            var n = new Catalogo.Opciones();
-            // The list is built from what is actually on the unit (mapas2), not only from the
-            // catalogue, and Analizar fills in sizes and flags before it is shown.
-            var zonas = ZonasInstalables.Premio(ZonasInstalables.Listar(g2.Familia, n, true), mapas2, g2.EmapsEvvoMex);
-            QuitarPaises.Analizar(g2, zonas);
+            // The list is built from what is actually on the unit, with each zone's size, version
+            // and whether it is the latest already filled in.
+            var zonas = QuitarPaises.Zonas(g2);
 
             lista.Items.AddRange(zonas.Cast<object>().ToArray());
             // Every zone starts unchecked, so nothing is removed unless the customer marks it.
@@ -501,6 +498,24 @@ namespace EvvoMex
                     RevisarSobrantes();
                 }));
             }
+        }
+
+        // Una etiqueta del cuadro: letra de tantos píxeles y, como mucho, tan ancha; crece hacia
+        // abajo con el texto.
+        static Label NuevaEtiqueta(float px, int ancho)
+        {
+            return new Label
+            {
+                Left = 18, AutoSize = true, MaximumSize = new Size(ancho, 0),
+                Font = new Font("Segoe UI", px, GraphicsUnit.Pixel), ForeColor = Gris
+            };
+        }
+
+        // Pinta sin parpadeo: DoubleBuffered está protegido, así que se pone por reflexión.
+        static void DobleBuffer(Control c)
+        {
+            typeof(Control).GetProperty("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(c, true, null);
         }
         #endregion
     }

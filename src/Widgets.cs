@@ -11,6 +11,8 @@ namespace EvvoMex
         private static readonly Color Fondo = Color.FromArgb(233, 238, 245);
         private int valor;
         private Color color = Estilo.Azul;
+        private Timer pulso;
+        private int paso;
 
         public Barra()
         {
@@ -22,8 +24,32 @@ namespace EvvoMex
         {
             get { return valor; }
             // Values are clamped to 0..100, and repainting happens only when the stored value
-            // actually changes.
-            set { int v = Math.Max(0, Math.Min(100, value)); if (v != valor) { valor = v; Invalidate(); } }
+            // actually changes or the pulsing mode of Pulsar() ends, which any set does.
+            set
+            {
+                int v = Math.Max(0, Math.Min(100, value));
+                bool pulsaba = pulso != null && pulso.Enabled;
+                if (pulsaba) pulso.Stop();
+                if (v != valor || pulsaba) { valor = v; Invalidate(); }
+            }
+        }
+
+        // Modo sin porcentaje: un bloque recorre la pista una y otra vez hasta que se pone Value.
+        public void Pulsar()
+        {
+            if (pulso == null)
+            {
+                pulso = new Timer { Interval = 30 };
+                pulso.Tick += delegate { paso = (paso + 2) % 130; Invalidate(); };
+            }
+            paso = 0;
+            pulso.Start();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && pulso != null) pulso.Dispose();
+            base.Dispose(disposing);
         }
 
         public Color ColorBarra
@@ -43,6 +69,21 @@ namespace EvvoMex
             using (var pf = new SolidBrush(Fondo))
             {
                 g.FillPath(pf, fondo);
+            }
+            if (pulso != null && pulso.Enabled)
+            {
+                // The block is 30% of the track and runs from just off the left end (paso 0) to
+                // past the right end (paso 130), clipped to the track.
+                float w = (Width - 1) * 0.3F, x = (Width - 1) * (paso - 30) / 100F;
+                using (var pista = Estilo.Redondo(new RectangleF(0, 0, Width - 1, Height - 1), radio))
+                using (var bloque = Estilo.Redondo(new RectangleF(x, 0, w, Height - 1), radio))
+                using (var brocha = new SolidBrush(color))
+                {
+                    g.SetClip(pista);
+                    g.FillPath(brocha, bloque);
+                    g.ResetClip();
+                }
+                return;
             }
             // At zero only the empty track is drawn.
             if (valor <= 0) return;
