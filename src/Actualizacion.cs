@@ -109,12 +109,17 @@ namespace EvvoMex
             return total;
         }
 
-        // Las carpetas de mapas viejos que se cambian por las nuevas.
+        // Lo viejo que se cambia por lo nuevo: map, poi y building del content de los mapas.
         public IEnumerable<string> CarpetasQueSeQuitan()
         {
+            var content = new List<string>();
+            if (!SinMapas && Gps.Mapas8 != null) content.Add(Gps.Content8);
+            if (!SinMapas && TomTom && Gps.Mapas9 != null) content.Add(Path.GetDirectoryName(Gps.Mapas9));
             var r = new List<string>();
-            if (!SinMapas) { r.Add(Gps.Mapas8); if (TomTom) r.Add(Gps.Mapas9); }
-            return r.Where(d => d != null && Directory.Exists(d)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            foreach (var c in content.Distinct(StringComparer.OrdinalIgnoreCase))
+                try { r.AddRange(Directory.GetDirectories(c).Where(d => new[] { "map", "poi", "building" }.Contains(Path.GetFileName(d).ToLowerInvariant()))); }
+                catch { }
+            return r;
         }
 
         // Las carpetas phoneme* junto a las voces y en los content de los programas y de los mapas.

@@ -36,7 +36,6 @@ namespace EvvoMex.Tests
             Config.Familia = "wince";
             foreach (var f in Fuentes.Todas) f.Descanso = DateTime.MinValue;
             Catalogo.Cargar();
-            Descargas();
             dir = Path.Combine(tmp, "gps");
             Copiar(Path.Combine(Repo, "stubs", "gps"), dir);
         }
@@ -44,16 +43,19 @@ namespace EvvoMex.Tests
         public void Dispose()
         {
             try { srv.Kill(); srv.WaitForExit(); } catch { }
-            foreach (var a in hechas) if (a.CarpetaCopia != null) try { Directory.Delete(a.CarpetaCopia, true); } catch { }
-            Descargas();
+            foreach (var a in hechas.Where(x => x != null))
+            {
+                if (a.CarpetaCopia != null) try { Directory.Delete(a.CarpetaCopia, true); } catch { }
+                Borrar(a.Descargas);
+            }
             try { Directory.Delete(tmp, true); } catch { }
         }
 
         // what the tests leave under ~/.local/share/EvvoMex/descargas
-        static void Descargas()
+        static void Borrar(IEnumerable<string> descargas)
         {
-            foreach (var p in Catalogo.Paquetes.Values)
-                foreach (var s in new[] { "", ".part", ".part.info" }) File.Delete(Actualizacion.EnCache(p) + s);
+            foreach (var f in descargas.ToList())
+                foreach (var s in new[] { "", ".part", ".part.info" }) File.Delete(f + s);
         }
 
         static string Aqui([System.Runtime.CompilerServices.CallerFilePath] string f = "") { return Path.GetDirectoryName(f); }
@@ -74,6 +76,7 @@ namespace EvvoMex.Tests
             return string.Join("\n", Directory.GetFiles(d, "*", SearchOption.AllDirectories).Select(f => f.Substring(d.Length + 1))
                 .Where(f => !menos.Any(m => f.StartsWith(m))).OrderBy(f => f, StringComparer.Ordinal).Select(f => f + "=" + File.ReadAllText(Path.Combine(d, f))));
         }
+        static string Leer(string f) { return File.ReadAllText(f).Trim(); }
         string En(string rel) { return Path.Combine(dir, rel); }
         static string[] Nombres(string d) { return Directory.GetFiles(d).Select(Path.GetFileName).OrderBy(x => x).ToArray(); }
         Gps Gps() { return Detector.Buscar(new List<string> { dir })[0]; }
@@ -169,6 +172,7 @@ namespace EvvoMex.Tests
         {
             var p = Catalogo.Uno("mapas/0-base.zip");
             string f = Actualizacion.EnCache(p);
+            Borrar(new[] { f });
             Directory.CreateDirectory(Path.GetDirectoryName(f));
             File.WriteAllBytes(f + ".part", new byte[p.Bytes / 2]);
             File.WriteAllLines(f + ".part.info", new[] { Config.Descarga("mapas/0-base.zip"), p.Bytes.ToString() });
@@ -219,9 +223,9 @@ namespace EvvoMex.Tests
             Assert.DoesNotContain("phoneme", File.ReadAllText(En("X-10/sys.txt")));
             // what was replaced, in the backup
             Assert.Contains("phoneme", File.ReadAllText(Path.Combine(c, "X-10", "sys.txt")));
-            Assert.Equal("spud", File.ReadAllText(Path.Combine(c, "X-10", "content", "speedcam", "SpeedcamUpdates.spud")));
-            Assert.Equal("sav", File.ReadAllText(Path.Combine(c, "X-12", "save", "data.sav")));
-            Assert.Equal("zip", File.ReadAllText(Path.Combine(c, "X-10", "content", "voice", "voice_spa-es_f.zip")));
+            Assert.Equal("spud", Leer(Path.Combine(c, "X-10", "content", "speedcam", "SpeedcamUpdates.spud")));
+            Assert.Equal("sav", Leer(Path.Combine(c, "X-12", "save", "data.sav")));
+            Assert.Equal("zip", Leer(Path.Combine(c, "X-10", "content", "voice", "voice_spa-es_f.zip")));
             Assert.True(File.Exists(Path.Combine(c, "X-12", "content", "userdata", "poi", "autocaravana_areas.kml")));
             Assert.Null(a.NotaDanados());
             Assert.Null(a.ProgramaSeguridad);   // the maps were not changed
@@ -268,13 +272,15 @@ namespace EvvoMex.Tests
         {
             string antes = Foto(dir), card = Path.Combine(tmp, "tarjeta");
             var log = new List<string>();
-            Action<string> oir = l => { lock (log) log.Add(l); };
+            Action<string> oir = l => { lock (log) { log.Add(l); File.AppendAllText("/tmp/h8-dbg-" + Process.GetCurrentProcess().Id + ".log", l + "\n"); } };
             Registro.Linea += oir;
             Ventana v = null;
             var hilo = new Thread(() =>
             {
                 v = new Ventana(Opciones.Leer(tarjeta ? new string[0] : new[] { "/auto", "/completo", "/carpeta:" + dir }));
                 var h = v.Handle;
+                oir("DBG inicio tarjeta=" + tarjeta);
+                Application.ThreadException += (s, e) => oir("DBG excepcion " + e.Exception);
                 var t = new System.Windows.Forms.Timer { Interval = 200 };
                 var reloj = Stopwatch.StartNew();
                 bool empezado = false;
@@ -284,16 +290,21 @@ namespace EvvoMex.Tests
                     {
                         empezado = true;
                         Llamar(v, "Mostrar", Gps());
+                        SynchronizationContext.SetSynchronizationContext(new Contexto(v));
                         if (!tarjeta) { Llamar(v, "EmpezarAuto"); return; }
                         var act = Llamar(v, "LeerEleccion");
                         typeof(Ventana).GetField("act", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(v, act);
                         typeof(Ventana).GetField("tarjetaDestino", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(v, card);
+                        SynchronizationContext.SetSynchronizationContext(new Contexto(v));
                         Llamar(v, "ActualizarAhora");
                         return;
                     }
                     bool fin; lock (log) fin = log.Contains("LISTO") || log.Any(x => x.StartsWith("Mensaje al cliente"));
                     // "Antes de usar el GPS" (AvisoNavegacion) is closed as the customer would
-                    foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != v).ToList()) f.Close();
+                    var otros = Application.OpenForms.Cast<Form>().Where(f => f != v).ToList();
+                    foreach (var f in otros) { oir("DBG cierro " + f.Text); f.Close(); }
+                    if (otros.Count > 0) return;
+                    if (fin) oir("DBG fin");
                     if (fin || reloj.Elapsed.TotalSeconds > 120) { t.Stop(); Application.ExitThread(); }
                 };
                 t.Start();
@@ -303,6 +314,7 @@ namespace EvvoMex.Tests
             hilo.Start();
             Assert.True(hilo.Join(150000));
             Registro.Linea -= oir;
+            File.WriteAllLines("/tmp/h8-ventana-" + tarjeta + ".log", log);
             hechas.Add((Actualizacion)typeof(Ventana).GetField("act", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(v));
             Assert.Contains("LISTO", log);
             Assert.Equal(0, v.CodigoSalida);
@@ -315,6 +327,15 @@ namespace EvvoMex.Tests
             Assert.Equal(antes, Foto(dir));                                   // the internal memory is not touched
             Assert.Contains("SDMMC", File.ReadAllText(Path.Combine(card, "X-12", "sys.txt")));
             Assert.Equal("HERE 2026.06", Detector.Version(Path.Combine(card, "iGO8", "content", "map")));
+        }
+
+        // Mono's WindowsFormsSynchronizationContext posts every await's continuation to the first
+        // UI thread of the process; each window thread of the tests brings its own.
+        sealed class Contexto : SynchronizationContext
+        {
+            readonly Control c;
+            public Contexto(Control c) { this.c = c; }
+            public override void Post(SendOrPostCallback d, object s) { c.BeginInvoke(d, s); }
         }
 
         static object Llamar(Ventana v, string n, params object[] a)

@@ -46,8 +46,7 @@ namespace EvvoMex.Tests
             readonly Process p;
             public Servidor()
             {
-                var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-                Puerto = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+                var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); Puerto = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
                 p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs(), "servidor.py") + "\" " + Puerto) { UseShellExecute = false });
                 for (int i = 0; i < 100; i++)
                     try { using (new TcpClient("127.0.0.1", Puerto)) break; } catch (SocketException) { Thread.Sleep(100); }
@@ -58,17 +57,17 @@ namespace EvvoMex.Tests
             public void Dispose() { try { p.Kill(); p.WaitForExit(); } catch { } }
         }
 
-        static object Campo(Ventana v, string n) { return typeof(Ventana).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(v); }
-        static void Llamar(Ventana v, string n, params object[] a) { typeof(Ventana).GetMethod(n, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(v, a); }
+        const BindingFlags Suyo = BindingFlags.NonPublic | BindingFlags.Instance;
+        static object Campo(Ventana v, string n) { return typeof(Ventana).GetField(n, Suyo).GetValue(v); }
         static string Texto(Ventana v, string n) { return ((Label)Campo(v, n)).Text; }
+        // como un clic: fuera del Tick
+        static void Llamar(Ventana v, string n, params object[] a) { v.BeginInvoke((MethodInvoker)(() => typeof(Ventana).GetMethod(n, Suyo).Invoke(v, a))); }
 
         [Fact]
         public void LaVentanaPideElNumeroEnseñaElRechazoYLoVuelveAPedir()
         {
             string gps = Path.Combine(Stubs(), "gps");
-            var dialogos = new List<string>();
-            var fin = new List<string>();
-            var log = new List<string>();
+            List<string> dialogos = new List<string>(), fin = new List<string>(), log = new List<string>();
             Action<string> oir = l => { lock (log) log.Add(l); };
             Registro.Linea += oir;
             using (new Servidor())
@@ -116,8 +115,7 @@ namespace EvvoMex.Tests
             Assert.Equal("NO SE HA PODIDO COMPROBAR TU PEDIDO", fin[0]);
             Assert.Contains(Rechazo, fin[1]);
             Assert.Contains(log, l => l.StartsWith("Comprobando el pedido ACT-PRUEBA-1"));
-            // el número cambiado se manda en la comprobación siguiente, sin volver a pedirlo antes
-            Assert.Contains(log, l => l.StartsWith("Comprobando el pedido ACT-PRUEBA-3"));
+            Assert.Contains(log, l => l.StartsWith("Comprobando el pedido ACT-PRUEBA-3"));   // el cambiado, sin pedirlo antes
             Assert.Contains(Rechazo, dialogos[3]);
             Assert.Equal("NO SE HA PODIDO COMPROBAR TU PEDIDO", fin[2]);
             Assert.Empty(Catalogo.Paquetes);                             // sin pedido no se carga nada
@@ -130,14 +128,13 @@ namespace EvvoMex.Tests
             foreach (var f in Directory.GetFiles(de)) File.Copy(f, Path.Combine(a, Path.GetFileName(f)));
             foreach (var d in Directory.GetDirectories(de)) Copiar(d, Path.Combine(a, Path.GetFileName(d)));
         }
-        static string Foto(string d)
+        static string Foto(string d)   // ficheros, tamaños y fechas
         {
-            return string.Join("\n", Directory.GetFiles(d, "*", SearchOption.AllDirectories).OrderBy(f => f)
-                .Select(f => f + " " + new FileInfo(f).Length + " " + File.GetLastWriteTimeUtc(f).Ticks));
+            return string.Join("\n", Directory.GetFiles(d, "*", SearchOption.AllDirectories).OrderBy(f => f).Select(f => f + " " + new FileInfo(f).Length + " " + File.GetLastWriteTimeUtc(f).Ticks));
         }
 
         [Theory]
-        [InlineData("ACT-PRUEBA-AUTO", Rechazo)]                      // el guardado de otra vez: el servidor lo rechaza
+        [InlineData("ACT-PRUEBA-AUTO", "Este es el servidor de pruebas: " + Rechazo)]   // el guardado de otra vez: rechazado
         [InlineData(null, "No hay ningún número de pedido guardado")]  // sin número no se pregunta: es el error
         public void AutoAcabaCon2YNoTocaElGps(string numero, string motivo)
         {
@@ -160,8 +157,7 @@ namespace EvvoMex.Tests
                 }
             }
             string log = File.ReadAllText(Path.Combine(datos, "EvvoMex", "evvomex.log"));
-            Assert.Contains("Mensaje al cliente: " + (numero != null ? "Este es el servidor de pruebas" : motivo), log);
-            Assert.Contains(motivo, log);
+            Assert.Contains("Mensaje al cliente: " + motivo, log);
             Assert.Equal(numero != null, log.Contains("Comprobando el pedido " + numero));
             Assert.Equal(foto, Foto(gps));
         }

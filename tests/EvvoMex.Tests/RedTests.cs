@@ -13,7 +13,9 @@ using Xunit;
 
 namespace EvvoMex.Tests
 {
-    // Red, the stand-in server (stubs/servidor.py), the catalogue and /versionnueva.
+    // Red, the stand-in server (stubs/servidor.py), the catalogue and /versionnueva. Config.Servidor is
+    // shared: the classes that change it share the collection "Servidor" (no two at once).
+    [Collection("Servidor")]
     public class RedTests : IDisposable
     {
         static readonly string Repo = Arriba();
