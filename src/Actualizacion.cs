@@ -51,8 +51,9 @@ namespace EvvoMex
             if (SaveLimpio) r.Add(Catalogo.Primero("saves", "saves"));
             if (Radares) r.Add(Catalogo.Primero("radares", "radares"));
             if (Voces) r.Add(Catalogo.Primero("voces", "voces"));
-            r.AddRange(PoiPorPrograma().Values);
-            if (ConNuestrosPuntos) r.AddRange(Catalogo.ExtrasPoi.Select(x => Catalogo.Uno("poi/" + x)));
+            var poi = PoiPorPrograma().Values.ToList();
+            r.AddRange(poi);
+            if (ConNuestrosPuntos && poi.Count > 0) r.AddRange(Catalogo.ExtrasPoi.Select(x => Catalogo.Uno("poi/" + x)));
             return r.Where(p => p != null).Distinct().ToList();
         }
 
@@ -265,19 +266,21 @@ namespace EvvoMex
 
         // ------------------------------------------------------------------ limpieza
 
-        // Lo nuestro que dejó a medias una vuelta anterior: lo que acaba en .tmp en la caché. Las
+        // Lo nuestro que dejó a medias una vuelta anterior: la versión nueva cortada al guardarla
+        // (Novedad: EvvoMex-Actualizador-*.exe.bajando, junto al programa o en el escritorio). Las
         // descargas a medias (.part) se quedan, para seguir donde iban.
         public static void BarrerLoNuestro()
         {
-            try
-            {
-                if (!Directory.Exists(Cache)) return;
-                foreach (var d in Directory.GetDirectories(Cache, "*.tmp", SearchOption.AllDirectories))
-                    try { Ficheros.BorrarCarpeta(d); } catch { }
-                foreach (var f in Directory.GetFiles(Cache, "*.tmp", SearchOption.AllDirectories))
-                    try { File.SetAttributes(f, FileAttributes.Normal); File.Delete(f); } catch { }
-            }
-            catch (Exception e) { Registro.Escribir("No he podido barrer la caché de descargas: " + e.Message); }
+            foreach (var carpeta in new[] { AppDomain.CurrentDomain.BaseDirectory, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) })
+                try
+                {
+                    foreach (var f in Directory.GetFiles(carpeta, "EvvoMex-Actualizador-*.exe.bajando"))
+                    {
+                        File.Delete(f);
+                        Registro.Escribir("Quitado lo que se quedo a medias: " + f);
+                    }
+                }
+                catch { }
         }
     }
 }

@@ -577,7 +577,7 @@ namespace EvvoMex
             string x = a.TrimEnd('\\');
             // The separator is appended so that a sibling such as "iGO8b" does not count as inside
             // "iGO8"; a path is never inside itself.
-            return x.StartsWith(b.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+            return x.StartsWith(b.TrimEnd('\\') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

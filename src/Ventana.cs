@@ -114,7 +114,7 @@ namespace EvvoMex
             btnNovedad.Click += delegate { AbrirNovedad(); };
             pNov.Controls.Add(btnNovedad);
 
-            cabecera.Controls.AddRange(new Control[] { ggp, nombre, lblTitulo, pNov, lnkPedido, lnkTecnico, lnkManual });
+            cabecera.Controls.AddRange(new Control[] { ggp, nombre, pNov, lblTitulo, lnkPedido, lnkTecnico, lnkManual });
 
             // ----------------- lo primero: el estado del GPS ---------------
             TarjetaVisual cardGps = Carta(20, 72, 540, 318, "ESTADO DEL GPS", Estilo.Mapa);
@@ -577,7 +577,7 @@ namespace EvvoMex
                 // Opening the advanced window only happens on a manual change with a GPS found and
                 // nothing running. In automatic mode no dialog is ever shown; the count is still
                 // recalculated either way.
-                if (rbZonas.Checked && gps != null && !trabajando && !op.Auto) AbrirAvanzadas();
+                if (rbZonas.Checked && rbZonas.Focused && gps != null && !trabajando && !op.Auto) AbrirAvanzadas();
                 Recalcular();
             };
             lstZonas.ItemCheck += delegate(object s, ItemCheckEventArgs e)

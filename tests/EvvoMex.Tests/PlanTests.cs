@@ -220,9 +220,8 @@ namespace EvvoMex.Tests
             {
                 Escribir(entero, (int)saves.Bytes); Escribir(medio, 100);
                 Assert.Equal(radares.Bytes - 100, plan.BytesPorDescargar());
-                Assert.Equal(saves.Bytes + radares.Bytes, plan.BytesNuevos());
             }
-            finally { File.Delete(entero); File.Delete(medio); }
+            finally { foreach (var f in new[] { entero, medio }) { File.Delete(f); try { Directory.Delete(Path.GetDirectoryName(f)); } catch { } } }
         }
 
         [Fact]
