@@ -4,10 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Windows.Forms;
 using EvvoMex;
 using Xunit;
 
@@ -182,6 +184,47 @@ namespace EvvoMex.Tests
                 Assert.Equal(entero.LongLength, total);
                 Assert.False(File.Exists(destino + ".part") || File.Exists(destino + ".part.info"));
             }
+        }
+
+        [Fact]
+        public void Ventana_LaVersionNuevaSeBajaConAvance()
+        {
+            string hecha = null, visto = "";
+            Action<string> oir = l => { if (l.StartsWith("Version nueva 3.6 bajada")) hecha = l.Substring(l.IndexOf(": ") + 2); };
+            Registro.Linea += oir;
+            try
+            {
+                using (var s = new Servidor())
+                {
+                    Apuntar(s.Puerto); Novedad.Mirar();
+                    var hilo = new Thread(() =>
+                    {
+                        var v = new Ventana(Opciones.Leer(new string[0]));
+                        var t = new System.Windows.Forms.Timer { Interval = 200 };
+                        int paso = 0, n = 0;
+                        Action<Form, string> pulsar = (f, b) => f.BeginInvoke((Action)f.Controls.OfType<Button>().First(x => x.Text == b).PerformClick);
+                        t.Tick += delegate
+                        {
+                            var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x != v);
+                            if (paso == 0 && f?.Text == "Versión nueva del actualizador")
+                            {
+                                foreach (var l in f.Controls.OfType<Label>()) l.TextChanged += (o, e) => visto += ((Label)o).Text + "\n";
+                                paso = 1; pulsar(f, "Descargar la versión nueva");
+                            }
+                            else if (paso == 1 && f?.Text == "Versión nueva") { paso = 2; pulsar(f, "No"); }
+                            else if (paso == 2 && f == null || ++n > 300) { t.Stop(); v.Close(); }
+                        };
+                        v.Shown += delegate { t.Start(); v.BeginInvoke((Action)(() => typeof(Ventana).GetMethod("AbrirNovedad", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(v, null))); };
+                        Application.Run(v);
+                    });
+                    hilo.SetApartmentState(ApartmentState.STA); hilo.Start();
+                    Assert.True(hilo.Join(90000));
+                }
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Repo, "stubs", "servidor", Novedad.Ruta)), File.ReadAllBytes(hecha));
+                string tam = Regex.Escape(Util.Tam(Novedad.Bytes));
+                Assert.Matches("Bajando la versión 3.6: " + tam + " de " + tam + " .* que queda\n", visto);
+            }
+            finally { Registro.Linea -= oir; if (hecha != null) File.Delete(hecha); }
         }
     }
 }
