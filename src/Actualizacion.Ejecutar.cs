@@ -252,6 +252,7 @@ namespace EvvoMex
         void HacerCopia(List<string> mapas, Paquete lic)
         {
             CarpetaCopia = Path.Combine(Registro.CopiasRaiz, DateTime.Now.ToString("yyyy-MM-dd_HH.mm", CultureInfo.InvariantCulture));
+            bool nueva = !Directory.Exists(CarpetaCopia);
             // Lo que esta vuelta cambia: la nota, los SYS.TXT y los save siempre; lo demás si se pone.
             var cosas = new List<string> { Gps.Marca };
             foreach (var p in Gps.Programas) { cosas.Add(p.SysTxt); cosas.Add(p.Save); }
@@ -263,12 +264,21 @@ namespace EvvoMex
             if (!CopiaMapas) mapas = new List<string>();
             Fase("Copia de seguridad en el ordenador: " + (mapas.Count > 0 ? "tus mapas viejos, " : "") + "tus favoritos y tu configuración",
                 "Copia de seguridad en el ordenador", cosas.Concat(mapas).Sum(x => Tamano(x)));
-            foreach (var x in cosas) Guardar(x);
-            try { foreach (var d in mapas) Guardar(d); }
-            catch (Exception e) when (!(e is OperationCanceledException))
+            try
             {
-                Decir("Ha fallado la copia de los mapas viejos (" + e.Message + "): se sigue sin ella");
-                foreach (var d in mapas) try { Ficheros.BorrarCarpeta(EnCopia(d)); } catch { }
+                foreach (var x in cosas) Guardar(x);
+                try { foreach (var d in mapas) Guardar(d); }
+                catch (Exception e) when (!(e is OperationCanceledException))
+                {
+                    Decir("Ha fallado la copia de los mapas viejos (" + e.Message + "): se sigue sin ella");
+                    foreach (var d in mapas) try { Ficheros.BorrarCarpeta(EnCopia(d)); } catch { }
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                // Cancelada a mitad: una copia a medias no sirve (y no se devolvería de ella).
+                if (nueva) try { Ficheros.BorrarCarpeta(CarpetaCopia); CarpetaCopia = null; } catch { }
+                throw;
             }
             Registro.Escribir("Copia de seguridad en " + CarpetaCopia + " (" + Util.Tam(hecho) + ")");
         }

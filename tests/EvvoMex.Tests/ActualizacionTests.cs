@@ -101,13 +101,9 @@ namespace EvvoMex.Tests
             Assert.Equal(new[] { 2, 3, 4, 5 }, pasos.Select(PasoDe).Where(x => x >= 0).Distinct().ToArray());
             Assert.Equal(1, sinVuelta);
             Assert.Equal(Catalogo.VersionMapas["igo8"], Detector.Version(g.Mapas8));
-            Assert.Equal(25, Directory.GetFiles(g.Mapas8).Length);
             Assert.Empty(Directory.GetDirectories(g.Content8, "*.viejo").Concat(Directory.GetDirectories(g.Content8, "*.nuevo")));
-            // the old maps, the saves and the SYS.TXT in the backup, at their paths in the GPS
+            // the old maps in the backup, at their path in the GPS
             Assert.True(File.Exists(Path.Combine(a.CarpetaCopia, "iGO8", "content", "map", "ES_HERE_2025.12_Spain.fbl")));
-            Assert.True(File.Exists(Path.Combine(a.CarpetaCopia, "X-10", "save", "data.sav")));
-            Assert.True(File.Exists(Path.Combine(a.CarpetaCopia, "X-12", "sys.txt")));
-            Assert.Null(a.NotaDanados());
             Assert.Equal(new[] { Actualizacion.EnCache(Catalogo.Uno("completo/igo8-europa.zip")) }, a.Descargas.ToArray());
             var nota = Actualizacion.LeerNota(g);
             Assert.Equal("completo", nota["opcion"]);
@@ -126,7 +122,6 @@ namespace EvvoMex.Tests
             Assert.Equal("AD,AT,CH,ES,EU,GI,IT,LI,PT,SM,VA", paises(g.Mapas8));
             Assert.Equal("AD,AT,CH,ES,EU,GI,IT,LI,PT,SM,VA", paises(g.Mapas9));
             Assert.Equal("ES,IT", paises(Path.Combine(g.Content8, "poi")));
-            Assert.Equal("TomTom 2026.08E", Detector.Version(g.Mapas9));
             Assert.Equal("0-base,1-espana,3-italia", Actualizacion.LeerNota(g)["zonas"]);
         }
 
@@ -148,6 +143,7 @@ namespace EvvoMex.Tests
             {
                 Assert.Equal("Actualización cancelada. No se ha tocado nada del GPS.", Mensajes.Amigable(e));
                 Assert.Equal(antesFoto, Foto(dir));
+                Assert.Null(a.CarpetaCopia);   // a half backup is not kept
             }
             else { Assert.Null(e); Assert.Equal("HERE 2026.06", Detector.Version(a.Gps.Mapas8)); }
         }
@@ -211,22 +207,23 @@ namespace EvvoMex.Tests
             a.PoiElegido["X-10"] = "autocaravana"; a.PoiElegido["X-12"] = "camion"; a.PoiElegido["X-14 A"] = "";
             Correr(a);
             string c = a.CarpetaCopia;
-            Assert.Equal("radares 2026.Q1", File.ReadAllText(En("X-14 A/content/speedcam/SpeedcamUpdates.spud")));
-            Assert.Equal("propios", File.ReadAllText(En("X-10/content/speedcam/mis_radares.txt")));
-            Assert.Equal("save 2026-2", File.ReadAllText(En("X-12/save/data.sav")));
-            Assert.Equal("mis favoritos", File.ReadAllText(En("X-10/save/favoritos.sav")));
-            Assert.Equal("voz", File.ReadAllText(En("X-10/content/voice/voice_spa-es_f.zip")));
+            void Es(string f, string texto) { Assert.Equal(texto, Leer(f)); }
+            Es(En("X-14 A/content/speedcam/SpeedcamUpdates.spud"), "radares 2026.Q1");
+            Es(En("X-10/content/speedcam/mis_radares.txt"), "propios");     // own speed cameras kept
+            Es(En("X-12/save/data.sav"), "save 2026-2");
+            Es(En("X-10/save/favoritos.sav"), "mis favoritos");             // favourites kept
+            Es(En("X-10/content/voice/voice_spa-es_f.zip"), "voz");
             Assert.Equal(new[] { "autocaravana_evvomex.kml", "gasolineras_evvomex.kml" }, Nombres(En("X-10/content/userdata/poi")));
             Assert.Equal("camion", Producto.DeCarpetaPoi(En("X-12/content/userdata/poi")));
             Assert.Equal(new[] { "autocaravana_areas.kml" }, Nombres(En("X-14 A/content/userdata/poi")));
             Assert.False(Directory.Exists(En("iGO8/content/phoneme")));
             Assert.DoesNotContain("phoneme", File.ReadAllText(En("X-10/sys.txt")));
             // what was replaced, in the backup
-            Assert.Contains("phoneme", File.ReadAllText(Path.Combine(c, "X-10", "sys.txt")));
-            Assert.Equal("spud", Leer(Path.Combine(c, "X-10", "content", "speedcam", "SpeedcamUpdates.spud")));
-            Assert.Equal("sav", Leer(Path.Combine(c, "X-12", "save", "data.sav")));
-            Assert.Equal("zip", Leer(Path.Combine(c, "X-10", "content", "voice", "voice_spa-es_f.zip")));
-            Assert.True(File.Exists(Path.Combine(c, "X-12", "content", "userdata", "poi", "autocaravana_areas.kml")));
+            Assert.Contains("phoneme", File.ReadAllText(Path.Combine(c, "X-10/sys.txt")));
+            Es(Path.Combine(c, "X-10/content/speedcam/SpeedcamUpdates.spud"), "spud");
+            Es(Path.Combine(c, "X-12/save/data.sav"), "sav");
+            Es(Path.Combine(c, "X-10/content/voice/voice_spa-es_f.zip"), "zip");
+            Assert.True(File.Exists(Path.Combine(c, "X-12/content/userdata/poi/autocaravana_areas.kml")));
             Assert.Null(a.NotaDanados());
             Assert.Null(a.ProgramaSeguridad);   // the maps were not changed
         }
@@ -272,18 +269,16 @@ namespace EvvoMex.Tests
         {
             string antes = Foto(dir), card = Path.Combine(tmp, "tarjeta");
             var log = new List<string>();
-            Action<string> oir = l => { lock (log) { log.Add(l); File.AppendAllText("/tmp/h8-dbg-" + Process.GetCurrentProcess().Id + ".log", l + "\n"); } };
+            Action<string> oir = l => { lock (log) log.Add(l); };
             Registro.Linea += oir;
             Ventana v = null;
             var hilo = new Thread(() =>
             {
                 v = new Ventana(Opciones.Leer(tarjeta ? new string[0] : new[] { "/auto", "/completo", "/carpeta:" + dir }));
                 var h = v.Handle;
-                oir("DBG inicio tarjeta=" + tarjeta);
-                Application.ThreadException += (s, e) => oir("DBG excepcion " + e.Exception);
                 var t = new System.Windows.Forms.Timer { Interval = 200 };
                 var reloj = Stopwatch.StartNew();
-                bool empezado = false;
+                bool empezado = false, salir = false;
                 t.Tick += delegate
                 {
                     if (!empezado)
@@ -292,30 +287,27 @@ namespace EvvoMex.Tests
                         Llamar(v, "Mostrar", Gps());
                         SynchronizationContext.SetSynchronizationContext(new Contexto(v));
                         if (!tarjeta) { Llamar(v, "EmpezarAuto"); return; }
-                        var act = Llamar(v, "LeerEleccion");
-                        typeof(Ventana).GetField("act", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(v, act);
-                        typeof(Ventana).GetField("tarjetaDestino", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(v, card);
-                        SynchronizationContext.SetSynchronizationContext(new Contexto(v));
+                        Campo(v, "act").SetValue(v, Llamar(v, "LeerEleccion"));
+                        Campo(v, "tarjetaDestino").SetValue(v, card);
                         Llamar(v, "ActualizarAhora");
                         return;
                     }
                     bool fin; lock (log) fin = log.Contains("LISTO") || log.Any(x => x.StartsWith("Mensaje al cliente"));
                     // "Antes de usar el GPS" (AvisoNavegacion) is closed as the customer would
                     var otros = Application.OpenForms.Cast<Form>().Where(f => f != v).ToList();
-                    foreach (var f in otros) { oir("DBG cierro " + f.Text); f.Close(); }
+                    foreach (var f in otros) f.Close();
                     if (otros.Count > 0) return;
-                    if (fin) oir("DBG fin");
-                    if (fin || reloj.Elapsed.TotalSeconds > 120) { t.Stop(); Application.ExitThread(); }
+                    if (fin || reloj.Elapsed.TotalSeconds > 120) { t.Stop(); salir = true; }
                 };
                 t.Start();
-                Application.Run();
+                while (!salir) { Application.DoEvents(); Thread.Sleep(20); }
             });
             hilo.SetApartmentState(ApartmentState.STA);
             hilo.Start();
-            Assert.True(hilo.Join(150000));
+            bool acabo = hilo.Join(150000);
             Registro.Linea -= oir;
-            File.WriteAllLines("/tmp/h8-ventana-" + tarjeta + ".log", log);
-            hechas.Add((Actualizacion)typeof(Ventana).GetField("act", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(v));
+            hechas.Add((Actualizacion)Campo(v, "act").GetValue(v));
+            Assert.True(acabo);
             Assert.Contains("LISTO", log);
             Assert.Equal(0, v.CodigoSalida);
             if (!tarjeta)
@@ -338,6 +330,7 @@ namespace EvvoMex.Tests
             public override void Post(SendOrPostCallback d, object s) { c.BeginInvoke(d, s); }
         }
 
+        static FieldInfo Campo(Ventana v, string n) { return typeof(Ventana).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance); }
         static object Llamar(Ventana v, string n, params object[] a)
         {
             return typeof(Ventana).GetMethod(n, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(v, a);

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -40,28 +38,23 @@ namespace EvvoMex.Tests
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(aqui), "..", "..", "stubs"));
         }
 
-        sealed class Servidor : IDisposable
-        {
-            public readonly int Puerto;
-            readonly Process p;
-            public Servidor()
-            {
-                var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); Puerto = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-                p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs(), "servidor.py") + "\" " + Puerto) { UseShellExecute = false });
-                for (int i = 0; i < 100; i++)
-                    try { using (new TcpClient("127.0.0.1", Puerto)) break; } catch (SocketException) { Thread.Sleep(100); }
-                Environment.SetEnvironmentVariable("EVVOMEX_SERVIDOR", Url);
-                Config.AjustarServidor();
-            }
-            public string Url { get { return "http://127.0.0.1:" + Puerto + "/"; } }
-            public void Dispose() { try { p.Kill(); p.WaitForExit(); } catch { } }
-        }
+        // el servidor de pruebas, como lo arranca PlanTests (EVVOMEX_SERVIDOR queda puesto, también para los hijos)
+        static IDisposable Servidor() { var s = new PlanTests.Servidor(); Config.AjustarServidor(); return s; }
 
         const BindingFlags Suyo = BindingFlags.NonPublic | BindingFlags.Instance;
         static object Campo(Ventana v, string n) { return typeof(Ventana).GetField(n, Suyo).GetValue(v); }
         static string Texto(Ventana v, string n) { return ((Label)Campo(v, n)).Text; }
         // como un clic: fuera del Tick
         static void Llamar(Ventana v, string n, params object[] a) { v.BeginInvoke((MethodInvoker)(() => typeof(Ventana).GetMethod(n, Suyo).Invoke(v, a))); }
+
+        // En Mono, WindowsFormsSynchronizationContext manda todo al hilo que tocó WinForms primero
+        // (quizá el de otra prueba, sin bucle de mensajes): los await de la ventana vuelven a su hilo así.
+        sealed class Contexto : SynchronizationContext
+        {
+            readonly Control c;
+            public Contexto(Control c) { this.c = c; var h = c.Handle; }
+            public override void Post(SendOrPostCallback d, object o) { c.BeginInvoke(d, o); }
+        }
 
         [Fact]
         public void LaVentanaPideElNumeroEnseñaElRechazoYLoVuelveAPedir()
@@ -70,11 +63,12 @@ namespace EvvoMex.Tests
             List<string> dialogos = new List<string>(), fin = new List<string>(), log = new List<string>();
             Action<string> oir = l => { lock (log) log.Add(l); };
             Registro.Linea += oir;
-            using (new Servidor())
+            using (Servidor())
             {
                 var hilo = new Thread(() =>
                 {
                     var v = new Ventana(Opciones.Leer(new string[0]));
+                    SynchronizationContext.SetSynchronizationContext(new Contexto(v));
                     var t = new System.Windows.Forms.Timer { Interval = 300 };
                     int paso = 0;
                     var reloj = Stopwatch.StartNew();
@@ -142,13 +136,12 @@ namespace EvvoMex.Tests
             Copiar(Path.Combine(Stubs(), "gps"), gps);
             string foto = Foto(gps);
             if (numero != null) { Directory.CreateDirectory(Path.Combine(datos, "EvvoMex")); File.WriteAllText(Path.Combine(datos, "EvvoMex", "pedido.txt"), numero); }
-            using (var srv = new Servidor())
+            using (Servidor())
             {
                 string exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Ventana).Assembly.CodeBase).LocalPath), "EvvoMex.exe");
                 var psi = new ProcessStartInfo("mono", "\"" + exe + "\" /auto \"/carpeta:" + gps + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
                 psi.EnvironmentVariables["MONO_IOMAP"] = "all";
                 psi.EnvironmentVariables["XDG_DATA_HOME"] = datos;   // su propia carpeta de datos (Registro.Carpeta)
-                psi.EnvironmentVariables["EVVOMEX_SERVIDOR"] = srv.Url;
                 using (var p = Process.Start(psi))
                 {
                     p.StandardOutput.ReadToEnd();
@@ -169,7 +162,7 @@ namespace EvvoMex.Tests
             Assert.Equal("ACT-GUARDADO", Pedido.Numero);
             Pedido.Proponer("ACT-NUEVO");
             Assert.Equal("ACT-NUEVO", Pedido.Numero);
-            using (new Servidor())
+            using (Servidor())
                 Assert.Contains(Rechazo, Pedido.Comprobar(null, null));
             Assert.False(Pedido.Taller);
             Assert.Equal("ACT-GUARDADO\r\n", File.ReadAllText(guardado));  // lo rechazado no sustituye al guardado
