@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -47,15 +46,6 @@ namespace EvvoMex.Tests
         // como un clic: fuera del Tick
         static void Llamar(Ventana v, string n, params object[] a) { v.BeginInvoke((MethodInvoker)(() => typeof(Ventana).GetMethod(n, Suyo).Invoke(v, a))); }
 
-        // En Mono, WindowsFormsSynchronizationContext manda todo al hilo que tocó WinForms primero
-        // (quizá el de otra prueba, sin bucle de mensajes): los await de la ventana vuelven a su hilo así.
-        sealed class Contexto : SynchronizationContext
-        {
-            readonly Control c;
-            public Contexto(Control c) { this.c = c; var h = c.Handle; }
-            public override void Post(SendOrPostCallback d, object o) { c.BeginInvoke(d, o); }
-        }
-
         [Fact]
         public void LaVentanaPideElNumeroEnseñaElRechazoYLoVuelveAPedir()
         {
@@ -65,41 +55,35 @@ namespace EvvoMex.Tests
             Registro.Linea += oir;
             using (Servidor())
             {
-                var hilo = new Thread(() =>
+                // En este hilo: en Mono los await de WinForms vuelven al primer hilo que la tocó.
+                var v = new Ventana(Opciones.Leer(new string[0]));
+                var t = new System.Windows.Forms.Timer { Interval = 300 };
+                int paso = 0;
+                var reloj = Stopwatch.StartNew();
+                t.Tick += delegate
                 {
-                    var v = new Ventana(Opciones.Leer(new string[0]));
-                    SynchronizationContext.SetSynchronizationContext(new Contexto(v));
-                    var t = new System.Windows.Forms.Timer { Interval = 300 };
-                    int paso = 0;
-                    var reloj = Stopwatch.StartNew();
-                    t.Tick += delegate
+                    var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Tu código o número de pedido" && f.Visible);
+                    if (dlg != null)
                     {
-                        var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Tu código o número de pedido" && f.Visible);
-                        if (dlg != null)
-                        {
-                            // 1º y 3º: se escribe un número; 2º y 4º (con el rechazo): se cierra sin más
-                            dialogos.Add(string.Join(" | ", dlg.Controls.OfType<Label>().Select(l => l.Text)));
-                            if (dialogos.Count % 2 == 1) { dlg.Controls.OfType<TextBox>().First().Text = "ACT-PRUEBA-" + dialogos.Count; dlg.DialogResult = DialogResult.OK; }
-                            else dlg.Close();
-                            return;
-                        }
-                        if (reloj.Elapsed.TotalSeconds > 120) { t.Stop(); v.Close(); }
-                        if ((bool)Campo(v, "buscando")) return;
-                        if (paso == 0 || paso == 3) { paso++; Llamar(v, "Buscar", gps, false); }   // "Elegir la carpeta"
-                        else if (paso == 1 && dialogos.Count == 2)
-                        {
-                            fin.Add(Texto(v, "lblEstadoGps")); fin.Add(Texto(v, "lblAyudaGps"));
-                            paso = 2; Llamar(v, "CambiarPedido");   // "Pedido … (cambiar)"
-                        }
-                        else if (paso == 2 && dialogos.Count == 3) paso = 3;
-                        else if (paso == 4 && dialogos.Count == 4) { fin.Add(Texto(v, "lblEstadoGps")); t.Stop(); v.Close(); }
-                    };
-                    v.Shown += delegate { t.Start(); };
-                    Application.Run(v);
-                });
-                hilo.SetApartmentState(ApartmentState.STA);
-                hilo.Start();
-                Assert.True(hilo.Join(150000));
+                        // 1º y 3º: se escribe un número; 2º y 4º (con el rechazo): se cierra sin más
+                        dialogos.Add(string.Join(" | ", dlg.Controls.OfType<Label>().Select(l => l.Text)));
+                        if (dialogos.Count % 2 == 1) { dlg.Controls.OfType<TextBox>().First().Text = "ACT-PRUEBA-" + dialogos.Count; dlg.DialogResult = DialogResult.OK; }
+                        else dlg.Close();
+                        return;
+                    }
+                    if (reloj.Elapsed.TotalSeconds > 120) { t.Stop(); v.Close(); }
+                    if ((bool)Campo(v, "buscando")) return;
+                    if (paso == 0 || paso == 3) { paso++; Llamar(v, "Buscar", gps, false); }   // "Elegir la carpeta"
+                    else if (paso == 1 && dialogos.Count == 2)
+                    {
+                        fin.Add(Texto(v, "lblEstadoGps")); fin.Add(Texto(v, "lblAyudaGps"));
+                        paso = 2; Llamar(v, "CambiarPedido");   // "Pedido … (cambiar)"
+                    }
+                    else if (paso == 2 && dialogos.Count == 3) paso = 3;
+                    else if (paso == 4 && dialogos.Count == 4) { fin.Add(Texto(v, "lblEstadoGps")); t.Stop(); v.Close(); }
+                };
+                v.Shown += delegate { t.Start(); };
+                Application.Run(v);
             }
             Registro.Linea -= oir;
 
@@ -112,7 +96,7 @@ namespace EvvoMex.Tests
             Assert.Contains(log, l => l.StartsWith("Comprobando el pedido ACT-PRUEBA-3"));   // el cambiado, sin pedirlo antes
             Assert.Contains(Rechazo, dialogos[3]);
             Assert.Equal("NO SE HA PODIDO COMPROBAR TU PEDIDO", fin[2]);
-            Assert.Empty(Catalogo.Paquetes);                             // sin pedido no se carga nada
+            Assert.DoesNotContain(log, l => l.StartsWith("Familia de mapas"));   // sin pedido, el catálogo ni se carga
             Assert.False(File.Exists(guardado));                          // lo rechazado no se guarda
         }
 
