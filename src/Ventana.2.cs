@@ -524,7 +524,7 @@ namespace EvvoMex {
             if (string.IsNullOrEmpty(n)) return;
             Pedido.Proponer(n);
             Registro.Escribir("Se cambia el numero de pedido a " + n);
-            Buscar(null, false);
+            Buscar(op.Carpeta, false);
         }
     }
 }
