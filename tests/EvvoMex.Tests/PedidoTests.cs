@@ -55,7 +55,11 @@ namespace EvvoMex.Tests
             Registro.Linea += oir;
             using (Servidor())
             {
-                // En este hilo: en Mono los await de WinForms vuelven al primer hilo que la tocó.
+                // Mono manda los await de WinForms a un control estático del primer hilo que la tocó
+                // (quizá el de otra prueba, ya acabado): que sea este, donde corre la ventana.
+                new WindowsFormsSynchronizationContext();
+                var aqui = new Control(); var h = aqui.Handle;
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, aqui);
                 var v = new Ventana(Opciones.Leer(new string[0]));
                 var t = new System.Windows.Forms.Timer { Interval = 300 };
                 int paso = 0;
