@@ -20,18 +20,13 @@ namespace EvvoMex.Tests
         static readonly string Repo = Arriba(Aqui());
         readonly string tmp = Path.Combine(Path.GetTempPath(), "acttests-" + Guid.NewGuid().ToString("N"));
         readonly string dir;
-        readonly Process srv;
+        readonly PlanTests.Servidor srv;
         readonly List<Actualizacion> hechas = new List<Actualizacion>();
         readonly List<string> pasos = new List<string>();
 
         public ActualizacionTests()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-            int puerto = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            srv = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs", "servidor.py") + "\" " + puerto) { UseShellExecute = false });
-            for (int i = 0; i < 100; i++)
-                try { using (new TcpClient("127.0.0.1", puerto)) break; } catch (SocketException) { Thread.Sleep(100); }
-            Environment.SetEnvironmentVariable("EVVOMEX_SERVIDOR", "http://127.0.0.1:" + puerto + "/");
+            srv = new PlanTests.Servidor();
             Config.AjustarServidor();
             Config.Familia = "wince";
             foreach (var f in Fuentes.Todas) f.Descanso = DateTime.MinValue;
@@ -42,7 +37,7 @@ namespace EvvoMex.Tests
 
         public void Dispose()
         {
-            try { srv.Kill(); srv.WaitForExit(); } catch { }
+            srv.Dispose();
             foreach (var a in hechas.Where(x => x != null))
             {
                 if (a.CarpetaCopia != null) try { Directory.Delete(a.CarpetaCopia, true); } catch { }
