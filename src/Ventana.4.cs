@@ -89,7 +89,7 @@ namespace EvvoMex
                     f.Close();
                     // After removing folders, the GPS is read again in the background and the main
                     // window is rebuilt from that fresh reading before the folder screen is shown.
-                    Procesar(delegate { return Detector.Buscar(new List<string> { gps.Raiz })[0]; },
+                    Procesar(delegate { return Detector.Buscar(new List<string> { gps.Raiz }).First(x => string.Equals(x.Igo8, gps.Igo8, StringComparison.OrdinalIgnoreCase)); },
                         delegate(object res)
                         {
                             Mostrar((Gps)res);
@@ -146,7 +146,7 @@ namespace EvvoMex
                 {
                     // The GPS is read again inside the worker so the removal works on the current
                     // state of the disk, not on the snapshot kept in gps.
-                    Gps fresco = Detector.Buscar(new List<string> { gps.Raiz })[0];
+                    Gps fresco = Detector.Buscar(new List<string> { gps.Raiz }).First(x => string.Equals(x.Igo8, gps.Igo8, StringComparison.OrdinalIgnoreCase));
                     long liberado = QuitarPaises.Quitar(fresco, marcadas.Select(delegate(ZonaEnGps z) { return z.Id; }),
                         delegate(long h, long t) { try { w.ReportProgress(Util.Pct(h, t), "Quitando: " + Util.Tam(h) + " de " + Util.Tam(t)); } catch { } });
                     ev.Result = "Listo: se han liberado " + Util.Tam(liberado) + ".";

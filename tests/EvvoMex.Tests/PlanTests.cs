@@ -159,7 +159,7 @@ namespace EvvoMex.Tests
             }
             Assert.Equal(pasos.Length, i);
         }
-        static bool Pulsar(Form f, Func<Button, bool> cual)
+        static bool Pulsar(Control f, Func<Button, bool> cual)
         {
             foreach (var b in f.Controls.OfType<Button>().Where(x => x.Enabled && cual(x))) { f.BeginInvoke((Action)b.PerformClick); return true; }
             return false;
@@ -192,6 +192,29 @@ namespace EvvoMex.Tests
             ConDialogos(() => M("RevisarSobrantes"), Marcar(sobran, s => true), Quitar(sobran), Confirmar);
             Assert.False(Directory.Exists(Path.Combine(g.Raiz, "iGO7")));
             Assert.False(F<bool>("haySobrantes"));
+        }
+
+        // Una memoria con dos grupos (iGO8 y Extra\iGO_Primo del X-9): se hace sitio en el que se enseña.
+        [Fact]
+        public void HacerSitioYQuitarEso_EnElGpsQueSeVeYNoEnElPrimeroDeLaMemoria()
+        {
+            string raiz = CopiaDelGps().Raiz;
+            Directory.CreateDirectory(Path.Combine(raiz, "X-9"));
+            File.WriteAllText(Path.Combine(raiz, "X-9", "sys.txt"), "[folders]\nmaps=\"..\\Extra\\iGO_Primo\\content\\map\"\n");
+            foreach (var p in new[] { "ES", "FR", "GB", "EU" }) Escribir(Path.Combine(raiz, "Extra", "iGO_Primo", "content", "map", p + "_HERE_2024.06_x.fbl"), 2);
+            var ambos = Detector.Buscar(new List<string> { raiz });
+            Assert.Equal(2, ambos.Count);
+            Gps visto = ambos[1], otro = ambos[0];
+            Mostrar(visto);
+            ConDialogos(() => M("AbrirQuitarPaises"), Marcar("Hacer sitio en el GPS", z => ((ZonaEnGps)z).Id == "1-espana"),
+                Quitar("Hacer sitio en el GPS"), Confirmar);
+            Assert.Empty(Directory.GetFiles(visto.Mapas8, "ES_*"));
+            Assert.NotEmpty(Directory.GetFiles(otro.Mapas8, "ES_*"));
+            // «Quitar eso» quita iGO7 y vuelve a enseñar el mismo GPS
+            ConDialogos(() => M("AbrirQuitarPaises"), f => f.Text == "Hacer sitio en el GPS" && Pulsar(f.Controls.OfType<Panel>().First(), b => b.Text == "Quitar eso"));
+            for (int i = 0; i < 100 && F<Gps>("gps") == visto; i++) { Application.DoEvents(); Thread.Sleep(50); }
+            Assert.False(Directory.Exists(Path.Combine(raiz, "iGO7")));
+            Assert.Equal(visto.Igo8, F<Gps>("gps").Igo8);
         }
 
         [Fact]
