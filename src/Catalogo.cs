@@ -56,9 +56,11 @@ namespace EvvoMex
                     string[] c = fila.Split('|');
                     if (c.Length < 3) continue;
                     // Keys are "folder/name" so equal names in different folders do not collide; a
-                    // repeated key keeps the last row.
+                    // repeated key keeps the last row. A row of the single root list is written
+                    // "folder/name" already and takes its folder and name from either side of the '/'.
+                    int barra = lista.Length == 0 ? c[0].IndexOf('/') : -1;
                     Paquetes[lista.Length == 0 ? c[0] : lista + "/" + c[0]] = new Paquete {
-                        Carpeta = lista, Nombre = c[0],
+                        Carpeta = barra < 0 ? lista : c[0].Substring(0, barra), Nombre = c[0].Substring(barra + 1),
                         Bytes = long.Parse(c[1]), Sha = c[2],
                         Desc = c.Length > 3 ? c[3] : c[0] };
                 }

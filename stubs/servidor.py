@@ -8,6 +8,8 @@ it with EVVOMEX_SERVIDOR=http://127.0.0.1:PORT/ (Python 3 standard library only)
 - Every */LISTA.txt under descargas/ is computed from the files of its folder:
   name|bytes|sha256|description, the packages being the files that are not .txt; the
   description comes from an optional descripciones.txt there (name|text) or is the name.
+  A folder with no packages of its own (a family such as android/israel) lists those of its
+  subfolders, each named folder/name.
 - Files are served with Range (206 + Content-Range), so downloads can resume.
 - api/version/wince answers with the file api/version/wince.json.
 - api/pedido (the order check) is always refused: "NO" and the reason on the second line.
@@ -26,6 +28,15 @@ NEGATIVA = ("NO\nEste es el servidor de pruebas: no comprueba pedidos. "
 
 
 def lista(carpeta):
+    filas = paquetes(carpeta)
+    if not filas:  # una familia sin paquetes propios: los de sus carpetas, carpeta/nombre
+        for d in sorted(os.listdir(carpeta)):
+            if os.path.isdir(os.path.join(carpeta, d)):
+                filas += [d + "/" + f for f in paquetes(os.path.join(carpeta, d))]
+    return ("\n".join(filas) + "\n").encode("utf-8")
+
+
+def paquetes(carpeta):
     desc = {}
     d = os.path.join(carpeta, "descripciones.txt")
     if os.path.isfile(d):
@@ -42,7 +53,7 @@ def lista(carpeta):
         with open(p, "rb") as f:
             datos = f.read()
         filas.append("%s|%d|%s|%s" % (n, len(datos), hashlib.sha256(datos).hexdigest(), desc.get(n, n)))
-    return ("\n".join(filas) + "\n").encode("utf-8")
+    return filas
 
 
 class Servidor(BaseHTTPRequestHandler):

@@ -120,6 +120,27 @@ namespace EvvoMex.Tests
             Assert.Equal("0-base,1-espana,3-italia", Actualizacion.LeerNota(g)["zonas"]);
         }
 
+        // An X-13 Evolution over USB (stubs/gps-x13) with the family Ventana.7 gives it: the
+        // complete maps or two zones go to iGO_Israel, and iGO is not touched.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void X13Evolution_LosMapasVanAIgoIsraelYIgoNoSeToca(bool completo)
+        {
+            Config.Familia = "android/israel";
+            Catalogo.Cargar();
+            string x13 = Path.Combine(tmp, "x13");
+            Copiar(Path.Combine(Repo, "stubs", "gps-x13"), x13);
+            string igo = Foto(Path.Combine(x13, "iGO"));
+            var a = new Actualizacion { Gps = Detector.Buscar(new List<string> { x13 })[0], Completo = completo };
+            if (!completo) a.Zonas.AddRange(new[] { "0-base", "1-espana", "2-francia" });
+            Correr(a);
+            var mapas = Path.Combine(x13, "iGO_Israel", "content", "map");
+            Assert.Equal("HERE 2026.06", Detector.Version(mapas));
+            Assert.Equal(completo, Nombres(mapas).Contains("IT_HERE_2026.06_Italy.fbl"));
+            Assert.Equal(igo, Foto(Path.Combine(x13, "iGO")));
+        }
+
         // Cancel: accepted while downloading (nothing on the GPS changes), refused once the GPS is
         // being changed (the run ends well).
         [Theory]
