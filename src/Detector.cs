@@ -10,9 +10,9 @@ namespace EvvoMex
     /// <summary>Busca los GPS y las carpetas de mapas dentro del SYS.TXT.</summary>
     internal static class Detector
     {
-        static readonly Regex MapsRx = new Regex(@"^\s*maps\s*=\s*""?([^"";\r\n]+?)""?\s*(;[^\r\n]*)?$",
+        static readonly Regex MapsRx = new Regex(@"^\s*maps\s*=\s*""?([^"";\r\n]+?)""?\s*(;[^\r\n]*)?\r?$",
             RegexOptions.IgnoreCase | RegexOptions.Multiline);
-        static readonly Regex VozRx = new Regex(@"^\s*voice\s*=\s*""?([^"";\r\n]+?)""?\s*(;[^\r\n]*)?$",
+        static readonly Regex VozRx = new Regex(@"^\s*voice\s*=\s*""?([^"";\r\n]+?)""?\s*(;[^\r\n]*)?\r?$",
             RegexOptions.IgnoreCase | RegexOptions.Multiline);
         static readonly Regex PoiRx = new Regex(@"^\s*poi\s*=", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         static readonly string[] Saltar = { "backup", "save", "content", "map", "poi",
@@ -27,7 +27,7 @@ namespace EvvoMex
 
         // X-14
         static readonly Regex X14Rx = new Regex(@"^NAVI\s*(PROO?\s*)?X-?14", RegexOptions.IgnoreCase);
-        static readonly Regex EdificiosRx = new Regex(@"^\s*buildings\s*=\s*""?([^"";\r\n]+?)""?\s*(;[^\r\n]*)?$",
+        static readonly Regex EdificiosRx = new Regex(@"^\s*buildings\s*=\s*""?([^"";\r\n]+?)""?\s*(;[^\r\n]*)?\r?$",
             RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
         public static List<string> Unidades()
@@ -186,7 +186,7 @@ namespace EvvoMex
             {
                 // Estructura no reconocida: la carpeta no lleva "igo" en el nombre,
                 // asi que no es un GPS Igo reconocible. No se toca.
-                if (Path.GetFileName(grupo.Key).IndexOf("igo", StringComparison.OrdinalIgnoreCase) < 0)
+                if (Path.GetFileName(grupo.Key ?? "").IndexOf("igo", StringComparison.OrdinalIgnoreCase) < 0)
                 {
                     Registro.Escribir("Estructura no reconocida, no se toca: " + grupo.Key);
                     continue;
@@ -488,9 +488,8 @@ namespace EvvoMex
             var top = new List<string>();
             foreach (string d in ConMapas(analizar, 0))
             {
-                // Folders that are a used path, or lie inside one, are skipped; used folders
-                // inside d do not stop it here, but they do stop the climb.
-                if (usadas.Any(u => MismaRuta(d, u) || DentroDe(d, u))) continue;
+                // Folders that are a used path, lie inside one or hold one are skipped.
+                if (usadas.Any(u => MismaRuta(d, u) || DentroDe(d, u) || DentroDe(u, d))) continue;
                 // Subir mientras la carpeta de encima no sea la raiz, no lleve un SYS.TXT
                 // ni contenga algo que se usa; se queda la carpeta igo* mas alta.
                 string elegida = d;

@@ -73,7 +73,7 @@ internal static class Tarjeta
             var dest = Path.Combine(destino, Path.GetFileName(f));
             try
             {
-                long n = new FileInfo(f).Length;
+                long n = new FileInfo(Largo(f)).Length;
                 // Clears read-only on an existing target first, because File.Copy with overwrite
                 // fails on a read-only file.
                 if (File.Exists(Largo(dest)))

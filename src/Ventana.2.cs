@@ -403,7 +403,7 @@ namespace EvvoMex {
                         gps = null;
                         puestoEnGps.Clear(); fechaPuesto = ""; yaActualizado = false; avisoYaEsta = false; unidadesAntes = -1;
                         BorrarDatos(); cardAct.Enabled = false; btnQuitarPaises.Enabled = false; btnActualizar.Enabled = false;
-                        PasosHechos(0); lblPct.Text = "";
+                        PasosHechos(0); lblPct.Text = ""; PonerNovedad(null, false);
                         EstadoGps(Ambar, "GPS DESCONECTADO", "Vuelve a conectarlo con el cable. El programa lo buscará solo.");
                     }
                 } else {

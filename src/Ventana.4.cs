@@ -125,7 +125,7 @@ namespace EvvoMex
             total();
             bool quitando = false, quitado = false;
             f.Controls.AddRange(new Control[] { lblIzq, lista, barraF, estado, quitar, cerrar });
-            f.FormClosing += delegate { if (quitando) f.Text = "Estoy quitando mapas, espera un poco..."; };
+            f.FormClosing += delegate(object sc, FormClosingEventArgs ec) { if (quitando) { f.Text = "Estoy quitando mapas, espera un poco..."; ec.Cancel = true; } };
             cerrar.Click += delegate { f.Close(); };
             quitar.Click += delegate
             {
@@ -159,9 +159,10 @@ namespace EvvoMex
                 w.RunWorkerCompleted += delegate(object sw, RunWorkerCompletedEventArgs ev)
                 {
                     quitando = false;
-                    quitado = true;
+                    quitado = ev.Error == null;
                     estado.Text = ev.Error != null ? Mensajes.Amigable(ev.Error) : (string)ev.Result;
                     barraF.Visible = false;
+                    MessageBox.Show(f, estado.Text, Text, MessageBoxButtons.OK, ev.Error != null ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
                     f.Close();
                     // Nothing is refreshed when the removal failed or the GPS is gone. On success
                     // the same refresh runs again once ShowDialog returns.
@@ -246,7 +247,7 @@ namespace EvvoMex
             total();
             bool quitando = false;
             f.Controls.AddRange(new Control[] { lbl, lista, barraF, estado, quitar, cerrar });
-            f.FormClosing += delegate { if (quitando) f.Text = "Estoy quitando las carpetas, espera un poco..."; };
+            f.FormClosing += delegate(object sc, FormClosingEventArgs ec) { if (quitando) { f.Text = "Estoy quitando las carpetas, espera un poco..."; ec.Cancel = true; } };
             cerrar.Click += delegate { f.Close(); };
             quitar.Click += delegate
             {
@@ -277,6 +278,7 @@ namespace EvvoMex
                     quitando = false;
                     estado.Text = ev.Error != null ? Mensajes.Amigable(ev.Error) : "Listo: mapas de esas carpetas quitados, se han liberado " + Util.Tam(suman) + ".";
                     barraF.Visible = false;
+                    MessageBox.Show(f, estado.Text, Text, MessageBoxButtons.OK, ev.Error != null ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
                     f.Close();
                     if (gps == null || ev.Error != null) return;
                     // The list is rebuilt from disk rather than trimmed by hand, so partly failed

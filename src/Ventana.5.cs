@@ -268,12 +268,13 @@ namespace EvvoMex
                 tarjetaDestino = ElegirTarjeta();
                 if (tarjetaDestino == null) { Fallo("No veo ninguna tarjeta de memoria. Mete la tarjeta en el GPS, espera a que salga como otra unidad en 'Este equipo' y vuelve a intentarlo."); return; }
 
-                var memoria = Tarjeta.Tamano(gps.Raiz, Tarjeta.EsMapasViejos);
+                var memoria = Tarjeta.Tamano(gps.Raiz, Tarjeta.EsMapasViejos) + act.BytesNuevos();
                 long libreT = 0, libreOrd = 0;
                 try { libreT = new DriveInfo(Path.GetPathRoot(tarjetaDestino)).AvailableFreeSpace; } catch {}
                 try { libreOrd = new DriveInfo(Path.GetPathRoot(Registro.Carpeta)).AvailableFreeSpace; } catch {}
                 // A free space of 0 means DriveInfo failed, so the check is skipped rather than
-                // blocking; 30 MB is kept as a margin above the size of the programs.
+                // blocking; 30 MB is kept as a margin above the size of the programs and the new
+                // packages.
                 if (libreT > 0 && libreT < memoria + 30L * 1024 * 1024)
                 { Fallo("La tarjeta no tiene sitio: hacen falta " + Util.Tam(memoria) + " y solo hay " + Util.Tam(libreT) + ". Pon una tarjeta más grande o formatéala."); return; }
                 var necesitaOrd = act.BytesPorDescargar();
@@ -353,6 +354,7 @@ namespace EvvoMex
                         // The choice changed to rbNada, so act is read again; sizes and flags from
                         // the old act would describe maps that are no longer being installed.
                         act = LeerEleccion(); // el tamaño era de la otra elección
+                        act.SobrantesQueEstorban = sobrantesQueEstorban;
                     }
                     else Registro.Escribir("Pal sin licencia: el cliente actualiza igual");
                 }

@@ -485,7 +485,7 @@ namespace EvvoMex
             total();
             estado.Text = zonas.Count == 0 ? "No hay mapas de países en este GPS: no hay nada que quitar." : "";
 
-            f.ShowDialog(this);
+            using (f) f.ShowDialog(this);
 
             // Si se ha quitado algo, se vuelve a revisar el GPS.
             if (quitado)

@@ -66,6 +66,27 @@ namespace EvvoMex.Tests
             Assert.Contains("Carpetas que sobran: 0", r.salida);
         }
 
+        // SYS.TXT de Windows con un comentario tras los mapas, unos mapas justo en la raíz y una
+        // carpeta con mapas que lleva dentro los que usa un programa.
+        [Fact]
+        public void SobrantesConSysTxtDeOtrasFormas()
+        {
+            string gps = CopiaDelGps();
+            File.WriteAllText(Path.Combine(gps, "X-10", "sys.txt"), "[folders]\r\nmaps=\"..\\iGO8\\content\\map\" ; los mapas\r\n");
+            Directory.CreateDirectory(Path.Combine(gps, "X-8"));
+            File.WriteAllText(Path.Combine(gps, "X-8", "sys.txt"), "[folders]\nmaps=\"\\map\"\n");
+            string primo = Path.Combine(gps, "Extra", "iGO_Primo");
+            Directory.CreateDirectory(Path.Combine(gps, "X-9"));
+            File.WriteAllText(Path.Combine(gps, "X-9", "sys.txt"), "[folders]\nmaps=\"..\\Extra\\iGO_Primo\\content\\map\"\n");
+            Directory.CreateDirectory(Path.Combine(primo, "content", "map"));
+            File.WriteAllText(Path.Combine(primo, "content", "map", "ES_HERE_2024.06_x.fbl"), "x");
+            File.WriteAllText(Path.Combine(primo, "FR_HERE_2019.Q2_x.fbl"), "x");
+            var r = Lanzar("/sobrantes", "/carpeta:" + gps);
+            Assert.Equal(0, r.codigo);
+            Assert.Contains("programas: X-10, X-12, X-14 A |", r.salida);
+            Assert.Contains("Carpetas que sobran: 1", r.salida);   // solo iGO7
+        }
+
         [Fact]
         public void PonerSdmmcCambiaLasRutasSoloSiHayUnGps()
         {

@@ -181,7 +181,7 @@ namespace EvvoMex.Tests
             string francia = null;
             ConDialogos(() => M("AbrirQuitarPaises"),
                 Marcar("Hacer sitio en el GPS", z => ((ZonaEnGps)z).Id == "2-francia" && (francia = z.ToString()) != null),
-                Quitar("Hacer sitio en el GPS"), Confirmar);
+                Quitar("Hacer sitio en el GPS"), Confirmar, Confirmar);
             Assert.StartsWith("Francia, Bélgica, Holanda y Luxemburgo   ·   libera ", francia);
             Assert.False(File.Exists(Path.Combine(g.Mapas8, "FR_HERE_2025.12_France.fbl")));
             var nota = Actualizacion.LeerNota(g);
@@ -189,7 +189,7 @@ namespace EvvoMex.Tests
             Assert.Equal(new[] { Z0, Z1, S }, Actualizacion.LeerPuesto(nota).Keys);
 
             const string sobran = "Carpetas que sobran en el GPS";
-            ConDialogos(() => M("RevisarSobrantes"), Marcar(sobran, s => true), Quitar(sobran), Confirmar);
+            ConDialogos(() => M("RevisarSobrantes"), Marcar(sobran, s => true), Quitar(sobran), Confirmar, Confirmar);
             Assert.False(Directory.Exists(Path.Combine(g.Raiz, "iGO7")));
             Assert.False(F<bool>("haySobrantes"));
         }
@@ -207,7 +207,7 @@ namespace EvvoMex.Tests
             Gps visto = ambos[1], otro = ambos[0];
             Mostrar(visto);
             ConDialogos(() => M("AbrirQuitarPaises"), Marcar("Hacer sitio en el GPS", z => ((ZonaEnGps)z).Id == "1-espana"),
-                Quitar("Hacer sitio en el GPS"), Confirmar);
+                Quitar("Hacer sitio en el GPS"), Confirmar, Confirmar);
             Assert.Empty(Directory.GetFiles(visto.Mapas8, "ES_*"));
             Assert.NotEmpty(Directory.GetFiles(otro.Mapas8, "ES_*"));
             // «Quitar eso» quita iGO7 y vuelve a enseñar el mismo GPS
