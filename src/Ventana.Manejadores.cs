@@ -14,17 +14,17 @@ namespace EvvoMex
     private void AbrirNovedad()
     {
       // Bloquea takes precedence over EstaRetirada, and both over the ordinary notice. The same
-      // order picks the text on line 21 and the close button's label.
-      var ver=Novedad.Bloquea ? "Esta versión ya no vale" : Novedad.EstaRetirada ? "Esta versión tiene un fallo" : "Hay una versión nueva del actualizador";
+      // order picks the text below and the close button's label.
+      var titulo=Novedad.Bloquea ? "Esta versión ya no vale" : Novedad.EstaRetirada ? "Esta versión tiene un fallo" : "Hay una versión nueva del actualizador";
       // The date in brackets is added only when Fecha is not empty.
-      var dos=Novedad.Bloquea ? "Tienes la versión 3.5 y ya no funciona con el servidor. Baja la "+Novedad.Nueva+": es un momento." : Novedad.EstaRetirada ? "La versión 3.5 que tienes tiene un fallo. Cámbiala por la " +Novedad.Nueva+ ", que es la buena." : "Tienes la 3.5 y ya está la "+Novedad.Nueva + (Novedad.Fecha.Length>0?" ("+Novedad.Fecha+")":"")+".";
+      var texto=Novedad.Bloquea ? "Tienes la versión 3.5 y ya no funciona con el servidor. Baja la "+Novedad.Nueva+": es un momento." : Novedad.EstaRetirada ? "La versión 3.5 que tienes tiene un fallo. Cámbiala por la " +Novedad.Nueva+ ", que es la buena." : "Tienes la 3.5 y ya está la "+Novedad.Nueva + (Novedad.Fecha.Length>0?" ("+Novedad.Fecha+")":"")+".";
 
       var caja=new Form(); caja.Text="Versión nueva del actualizador"; caja.Font=this.Font; caja.BackColor=Color.White; caja.ClientSize=new Size(600,390);
       caja.FormBorderStyle=FormBorderStyle.FixedDialog; caja.StartPosition=FormStartPosition.CenterParent; caja.MaximizeBox=false; caja.MinimizeBox=false; caja.ShowInTaskbar=false;
-      var a=new System.Windows.Forms.Label(); a.Text=ver; a.Font=new Font("Segoe UI Semibold",13.5f); a.ForeColor=Gris; a.Location=new Point(24,22); a.Size=new Size(552,32);
-      var b=new System.Windows.Forms.Label(); b.Text=dos; b.ForeColor=Gris; b.Location=new Point(24,58); b.Size=new Size(552,42);
+      var lTitulo=new Label(); lTitulo.Text=titulo; lTitulo.Font=new Font("Segoe UI Semibold",13.5f); lTitulo.ForeColor=Gris; lTitulo.Location=new Point(24,22); lTitulo.Size=new Size(552,32);
+      var lTexto=new Label(); lTexto.Text=texto; lTexto.ForeColor=Gris; lTexto.Location=new Point(24,58); lTexto.Size=new Size(552,42);
 
-      var covers=new System.Windows.Forms.Label(); covers.Text="QUÉ CAMBIA"; covers.Font=FDatoNombre; covers.ForeColor=GrisClaro; covers.Location=new Point(24,104); covers.Size=new Size(552,16);
+      var queCambia=new Label(); queCambia.Text="QUÉ CAMBIA"; queCambia.Font=FDatoNombre; queCambia.ForeColor=GrisClaro; queCambia.Location=new Point(24,104); queCambia.Size=new Size(552,16);
       // Replace CRLF first and then lone LF, so every break ends as Environment.NewLine. In the
       // other order "\r\n" would become "\r\r\n".
       var notas=new TextBox(); notas.Text=Novedad.Notas.Length>0 ? Novedad.Notas.Replace("\r\n","\n").Replace("\n",Environment.NewLine) : "(sin notas)";
@@ -32,7 +32,7 @@ namespace EvvoMex
       notas.BackColor=Color.FromArgb(247,249,252); notas.BorderStyle=BorderStyle.FixedSingle;
       notas.Location=new Point(24,122); notas.Size=new Size(552,118); notas.TabStop=false;
 
-      var lNota=new System.Windows.Forms.Label(); lNota.Text=trabajando?"Espera a que termine la actualización del GPS para cambiar de versión.":"Tu programa de ahora no se toca: la nueva se guarda a su lado y se abre sola.";
+      var lNota=new Label(); lNota.Text=trabajando?"Espera a que termine la actualización del GPS para cambiar de versión.":"Tu programa de ahora no se toca: la nueva se guarda a su lado y se abre sola.";
       lNota.ForeColor=trabajando?Ambar:GrisClaro; lNota.Location=new Point(24,248); lNota.Size=new Size(552,36);
 
       var bajar=Boton("Descargar la versión nueva",24,300,330,52,Verde,11.0f,Estilo.Descarga);
@@ -60,7 +60,7 @@ namespace EvvoMex
           });
         });
       };
-      caja.Controls.AddRange(new Control[]{a,b,covers,notas,lNota,bajar,luego});
+      caja.Controls.AddRange(new Control[]{lTitulo,lTexto,queCambia,notas,lNota,bajar,luego});
 
       bool lista;
       using (caja) lista=caja.ShowDialog(this)==DialogResult.OK;
@@ -75,12 +75,12 @@ namespace EvvoMex
     {
       var caja=new Form(); caja.Text="Cancelar la actualización"; caja.Font=this.Font; caja.BackColor=Color.White; caja.ClientSize=new Size(560,220);
       caja.FormBorderStyle=FormBorderStyle.FixedDialog; caja.StartPosition=FormStartPosition.CenterParent; caja.MaximizeBox=false; caja.MinimizeBox=false; caja.ShowInTaskbar=false;
-      var a=new System.Windows.Forms.Label(); a.Text="¿Quieres cancelar la actualización?"; a.Font=new Font("Segoe UI Semibold",13.5f); a.ForeColor=Gris; a.Location=new Point(24,26); a.Size=new Size(512,32);
-      var b=new System.Windows.Forms.Label(); b.Text="La actualización se detendrá de forma segura."; b.ForeColor=Gris; b.Location=new Point(24,62); b.Size=new Size(512,40);
+      var lTitulo=new Label(); lTitulo.Text="¿Quieres cancelar la actualización?"; lTitulo.Font=new Font("Segoe UI Semibold",13.5f); lTitulo.ForeColor=Gris; lTitulo.Location=new Point(24,26); lTitulo.Size=new Size(512,32);
+      var lTexto=new Label(); lTexto.Text="La actualización se detendrá de forma segura."; lTexto.ForeColor=Gris; lTexto.Location=new Point(24,62); lTexto.Size=new Size(512,40);
       var cancela=Boton("Continuar actualización",24,126,300,52,Azul,11.0f,Estilo.Sincro);
       var ok=Boton("Cancelar",336,126,200,52,Rojo,11.0f,MasIconos.Cancelar);
       cancela.DialogResult=DialogResult.No; ok.DialogResult=DialogResult.Yes;
-      caja.Controls.AddRange(new Control[]{a,b,cancela,ok});
+      caja.Controls.AddRange(new Control[]{lTitulo,lTexto,cancela,ok});
       // Enter and Esc both map to "Continuar actualización", so only a click on "Cancelar" returns
       // true and stops the update.
       caja.AcceptButton=cancela; caja.CancelButton=cancela;
@@ -119,125 +119,125 @@ namespace EvvoMex
     static readonly Regex ModeloRx=new Regex("^NAVI\\s*(PROO?\\s*)?(X-?\\d+\\w*)", RegexOptions.IgnoreCase);
     static readonly string[] CarpetasDeGps=new string[]{"iGO_Israel","iGO_Luna","iGO_Pal","iGO8","iGO9"};
 
-    void ma (object param0, EventArgs param1) { AbrirNovedad (); }
+    void btnNovedad_Click(object sender, EventArgs e) { AbrirNovedad (); }
 
-    void mb (object param0, EventArgs param1) { CentrarLienzo (); }
+    void Ventana_Resize(object sender, EventArgs e) { CentrarLienzo (); }
 
-    void mc (object s, FormClosingEventArgs e) {
+    void formTecnico_FormClosing(object sender, FormClosingEventArgs e) {
       // Closing by the user only hides the technical window so it can be shown again. Other close
       // reasons let it close.
       if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; formTecnico.Hide (); }
     }
 
-    void md (object param0, System.EventArgs param1) {
+    void btnBuscar_Click(object sender, EventArgs e) {
       Buscar (null, true);
     }
 
-    void me (object param0, System.Windows.Forms.LinkLabelLinkClickedEventArgs param1) {
+    void lnkCarpeta_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e) {
 
       var d = new FolderBrowserDialog {
         Description = "Elige la unidad o la carpeta del GPS",
       };
-      using (d) { if (d.ShowDialog (this) == System.Windows.Forms.DialogResult.OK) Buscar (d.SelectedPath, false); }
+      using (d) { if (d.ShowDialog (this) == DialogResult.OK) Buscar (d.SelectedPath, false); }
     }
     /// <summary>
     /// The advanced window opens only for the zones choice, with a GPS found, nothing running and
     /// not in automatic mode.
     /// </summary>
-    void mf (object param0, EventArgs param1) { if (rbZonas.Checked && gps != null && !trabajando && !op.Auto) AbrirAvanzadas(); Recalcular(); }
-    void mg (object s, System.Windows.Forms.ItemCheckEventArgs e) {
+    void rbZonas_CheckedChanged(object sender, EventArgs e) { if (rbZonas.Checked && gps != null && !trabajando && !op.Auto) AbrirAvanzadas(); Recalcular(); }
+    void lstZonas_ItemCheck(object sender, ItemCheckEventArgs e) {
       // The first option cannot be unticked: any change to it is forced back to Checked.
-      if (e.Index == 0) e.NewValue = System.Windows.Forms.CheckState.Checked; // la 1ª opción siempre marcada
+      if (e.Index == 0) e.NewValue = CheckState.Checked; // la 1ª opción siempre marcada
           // Ticking any option past the first while the advanced window is open selects rbZonas.
           // The switch is posted rather than made inside the ItemCheck handler.
-          if (e.Index > 0 && e.NewValue == System.Windows.Forms.CheckState.Checked)
+          if (e.Index > 0 && e.NewValue == CheckState.Checked)
             if(formAvanzadas.Visible && !rbZonas.Checked)
               BeginInvoke ((MethodInvoker)delegate { rbZonas.Checked=true; });
       // ItemCheck fires before the item's state changes, so Recalcular is posted to run once the
       // new value is in place.
       BeginInvoke ((MethodInvoker)Recalcular);
     }
-    void mh (object param0, System.EventArgs param1) {
+    void chkTomTom_CheckedChanged(object sender, EventArgs e) {
       Recalcular();
     }
-    void mi (object param0, System.EventArgs param1) {
+    void chkSave_CheckedChanged(object sender, EventArgs e) {
       Recalcular();
     }
-    void mj (object param0, System.EventArgs param1) {
+    void chkRadares_CheckedChanged(object sender, EventArgs e) {
       Recalcular();
     }
-    void mk (object param0, System.EventArgs param1) {
+    void chkVoces_CheckedChanged(object sender, EventArgs e) {
       Recalcular();
     }
-    void ml (object param0, System.EventArgs param1) {
+    void chkPhoneme_CheckedChanged(object sender, EventArgs e) {
       Recalcular();
     }
-    void mm (object param0, System.EventArgs param1) {
+    void chkTarjeta_CheckedChanged(object sender, EventArgs e) {
       Recalcular();
     }
-    void mn (object param0, System.EventArgs param1) {
+    void rbSolo_CheckedChanged(object sender, EventArgs e) {
       // Any "solo" choice disables the extra content and clears TomTom.
-      bool soloM = (rbSoloRadares.Checked || rbSoloSave.Checked || rbSoloPoi.Checked);
-      foreach (System.Windows.Forms.Control c in new System.Windows.Forms.Control[]{chkTomTom, chkSave, chkRadares, chkVoces, chkPhoneme})
-        c.Enabled = !soloM;
-      if (soloM) chkTomTom.Checked = false;
+      bool solo = rbSoloRadares.Checked || rbSoloSave.Checked || rbSoloPoi.Checked;
+      foreach (Control c in new Control[]{chkTomTom, chkSave, chkRadares, chkVoces, chkPhoneme})
+        c.Enabled = !solo;
+      if (solo) chkTomTom.Checked = false;
       Recalcular();
     }
-    void mo (object param0, System.EventArgs param1) {
+    void rbNada_CheckedChanged(object sender, EventArgs e) {
       // "Nada" turns TomTom off. Any other choice restores it to whether TomTom is present.
       chkTomTom.Enabled = !rbNada.Checked;
       if (rbNada.Checked) chkTomTom.Checked = false;
       else chkTomTom.Checked = hayTomTom;
       Recalcular();
     }
-    void mp (object param0, System.EventArgs param1) {
+    void btnActualizar_Click(object sender, EventArgs e) {
       Empezar();
     }
-    void mq (object param0, System.Windows.Forms.LinkLabelLinkClickedEventArgs param1) {
+    void lnkPedido_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e) {
       CambiarPedido();
     }
-    void mr (object param0, System.Windows.Forms.LinkLabelLinkClickedEventArgs param1) {
+    void lnkCopia_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e) {
       // The path is quoted so folders with spaces open correctly.
       if (act!=null && act.CarpetaCopia!=null) Process.Start ("explorer.exe", "\""+act.CarpetaCopia+"\"");
     }
-    void mt (object param0, EventArgs param1) {
+    void lnkLimpiar_Click(object sender, EventArgs e) {
       Limpiar();
     }
-    void mu (object param0, EventArgs param1) {
+    void lnkAvanzadas_Click(object sender, EventArgs e) {
       AbrirAvanzadas();
     }
-    void mv (object param0, EventArgs param1) {
+    void btnCancelar_Click(object sender, EventArgs e) {
       CancelarActualizacion();
     }
-    void mw (object param0, EventArgs param1) {
+    void btnSobrantes_Click(object sender, EventArgs e) {
       RevisarSobrantes();
     }
-    static void mx (object param0, EventArgs param1) {
+    static void btnTienda_Click(object sender, EventArgs e) {
       Registro.Escribir("El cliente abre la tienda desde el programa");
       try { Process.Start (Config.Tienda); }
-      catch (Exception a) { Registro.Escribir("No se ha podido abrir la tienda: "+a.Message); }
+      catch (Exception ex) { Registro.Escribir("No se ha podido abrir la tienda: "+ex.Message); }
     }
-    void my (object param0, EventArgs param1) {
+    void btnBorrarDescargas_Click(object sender, EventArgs e) {
       BorrarDescargas();
     }
-    void mz (object param0, EventArgs param1) {
+    void btnQuitarPaises_Click(object sender, EventArgs e) {
       AbrirQuitarPaises();
     }
-    static void na (object param0, System.Windows.Forms.LinkLabelLinkClickedEventArgs param1) {
+    static void lnkManual_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e) {
       try { Process.Start (Config.RaizPublica + "manual/wince/manual-actualizador-evvomex.html"); }
-      catch (Exception a) { Registro.Escribir("No he podido abrir el manual: "+a.Message); }
+      catch (Exception ex) { Registro.Escribir("No he podido abrir el manual: "+ex.Message); }
     }
-    void nb (object param0, System.Windows.Forms.LinkLabelLinkClickedEventArgs param1) {
+    void lnkTecnico_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e) {
       InfoTecnica();
       if (!formTecnico.Visible) formTecnico.Show(this);
       formTecnico.Activate();
     }
-    void nc (object s, FormClosingEventArgs e) {
+    void Ventana_FormClosing(object sender, FormClosingEventArgs e) {
       // In automatic mode the window closes without asking, even mid-update.
       if (trabajando && !op.Auto && MessageBox.Show(this, "Está actualizando. Si cierras ahora, el GPS se puede quedar a medias.\n\n¿Cerrar de todas formas?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
         e.Cancel = true;
     }
-    void nd(string t) {
+    void Red_Avisar(string t) {
       Registro.Escribir("Aviso al cliente: "+t);
       if (IsHandleCreated && !IsDisposed)
         BeginInvoke((MethodInvoker)delegate {
@@ -248,14 +248,14 @@ namespace EvvoMex
           lblAyudaGps.Text=t;
         });
     }
-    void ne(string t) {
+    void Registro_Linea(string t) {
       if (IsHandleCreated && !IsDisposed)
         BeginInvoke((MethodInvoker)delegate { txt.AppendText(t+Environment.NewLine); });
     }
-    void nf (object param0, EventArgs param1) {
+    void vigia_Tick(object sender, EventArgs e) {
       Vigilar();
     }
-    void ng (object param0, System.EventArgs param1) {
+    void Ventana_Shown(object sender, EventArgs e) {
       if (Config.SoloFotos) return;
       Registro.Escribir("Actualizador 3.5 arrancado"+(op.Auto?" en modo automatico":""));
       if (op.Auto) {
@@ -270,11 +270,11 @@ namespace EvvoMex
       // on the UI thread.
       Task.Run(delegate{Novedad.Mirar();}).ContinueWith(delegate{ if (IsHandleCreated && !IsDisposed) BeginInvoke ((MethodInvoker)PonerNovedad); });
     }
-    void os() {
+    void act_YaNoSePuedeCancelar() {
       BeginInvoke((MethodInvoker)delegate { btnCancelar.Text="Ya no se puede cancelar"; btnCancelar.Enabled=false; });
     }
 
-    void ot(string t) {
+    void act_Paso(string t) {
       Registro.Escribir(t);
       BeginInvoke((MethodInvoker)delegate {
         lblEstado.Text=t;
@@ -283,7 +283,7 @@ namespace EvvoMex
         int a=PasoDe(t); if (a>=0 && a!=pasoActual) PonerPaso(a,false);
       });
     }
-    void ou(int pct, string t) {
+    void act_Avance(int pct, string t) {
       BeginInvoke((MethodInvoker)delegate {
         // The percentage is clamped to 0–100; 105 shows as 100 and -3 as 0.
         int p=Math.Max(0,Math.Min(100,pct)); barra.Value=p; lblPct.Text=p+" %";
@@ -291,7 +291,7 @@ namespace EvvoMex
         int a=PasoDe(t); if (a>=0 && a!=pasoActual) PonerPaso(a,false);
       });
     }
-    void ov(long hecho, long total, double bps) {
+    void act_Bajando(long hecho, long total, double bps) {
       BeginInvoke((MethodInvoker)delegate {
         lblBytes.Text=Util.Tam(hecho)+" de "+Util.Tam(total);
         // Remaining time is computed only when bps>0, to avoid dividing by zero. For example, 200

@@ -165,7 +165,7 @@ namespace EvvoMex
             btnQuitarPaises.Enabled = false;
             BotonPrincipal(1);
             act.PrepararCancelar();
-            act.YaNoSePuedeCancelar = os;
+            act.YaNoSePuedeCancelar = act_YaNoSePuedeCancelar;
             btnCancelar.Text = "Cancelar la actualización";
             btnCancelar.Enabled = true; btnCancelar.Visible = true; btnQuitarPaises.Visible = false;
             pasos.Advertencia(false); haySobrantes = false; btnSobrantes.Visible = false;
@@ -179,9 +179,9 @@ namespace EvvoMex
             PonerPaso(2, false);
             lblPct.ForeColor = Azul; lblPct.Text = "0 %"; barra.Value = 0;
             Energia.NoDormir(true);
-            act.Paso = ot;
-            act.Avance = ou;
-            act.Bajando = ov;
+            act.Paso = act_Paso;
+            act.Avance = act_Avance;
+            act.Bajando = act_Bajando;
             act.BorrarDescargas = op.Auto;
             string error = null;
             await Task.Run(() =>
