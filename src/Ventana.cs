@@ -52,9 +52,9 @@ namespace EvvoMex
                 }
             };
 
-            LogoZenreTra ggp = new LogoZenreTra();
-            ggp.Location = new Point(14, 8);
-            ggp.Size = new Size(172, 44);
+            LogoZenreTra logo = new LogoZenreTra();
+            logo.Location = new Point(14, 8);
+            logo.Size = new Size(172, 44);
 
             Label nombre = new Label();
             nombre.Text = "EvvoMex";
@@ -114,7 +114,7 @@ namespace EvvoMex
             btnNovedad.Click += delegate { AbrirNovedad(); };
             pNov.Controls.Add(btnNovedad);
 
-            cabecera.Controls.AddRange(new Control[] { ggp, nombre, pNov, lblTitulo, lnkPedido, lnkTecnico, lnkManual });
+            cabecera.Controls.AddRange(new Control[] { logo, nombre, pNov, lblTitulo, lnkPedido, lnkTecnico, lnkManual });
 
             // ----------------- lo primero: el estado del GPS ---------------
             TarjetaVisual cardGps = Carta(20, 72, 540, 318, "ESTADO DEL GPS", Estilo.Mapa);
@@ -504,11 +504,11 @@ namespace EvvoMex
             formAvanzadas.MinimizeBox = false;
             formAvanzadas.ShowInTaskbar = false;
 
-            Label l1 = new Label();
-            l1.Text = "Zonas: marca las que quieras (la Base va siempre). Al marcar una se pone 'Solo algunas zonas':";
-            l1.ForeColor = GrisClaro;
-            l1.Location = new Point(18, 14);
-            l1.Size = new Size(400, 40);
+            Label lblZonas = new Label();
+            lblZonas.Text = "Zonas: marca las que quieras (la Base va siempre). Al marcar una se pone 'Solo algunas zonas':";
+            lblZonas.ForeColor = GrisClaro;
+            lblZonas.Location = new Point(18, 14);
+            lblZonas.Size = new Size(400, 40);
 
             lstZonas = new CheckedListBox();
             lstZonas.Location = new Point(18, 52);
@@ -532,7 +532,7 @@ namespace EvvoMex
             Button btnOk = Boton("Aceptar", 18, 322, 784, 36, Azul, 10.5f, null);
             btnOk.DialogResult = DialogResult.OK;
 
-            formAvanzadas.Controls.AddRange(new Control[] { l1, lstZonas, lnkLimpiar, chkTarjeta, lblPoi, btnOk });
+            formAvanzadas.Controls.AddRange(new Control[] { lblZonas, lstZonas, lnkLimpiar, chkTarjeta, lblPoi, btnOk });
 
             lnkLimpiar.Click += delegate { Limpiar(); };
             lnkAvanzadas.Click += delegate { AbrirAvanzadas(); };
@@ -611,8 +611,8 @@ namespace EvvoMex
                 // unchecked so a hidden choice cannot reach the update. Leaving "solo" re-enables
                 // the boxes but does not restore TomTom.
                 bool solo = rbSoloRadares.Checked || rbSoloSave.Checked || rbSoloPoi.Checked;
-                Control[] rompeRasga = new Control[] { chkTomTom, chkSave, chkRadares, chkVoces, chkPhoneme };
-                foreach (Control c in rompeRasga) c.Enabled = !solo;
+                Control[] extras = new Control[] { chkTomTom, chkSave, chkRadares, chkVoces, chkPhoneme };
+                foreach (Control c in extras) c.Enabled = !solo;
                 if (solo) chkTomTom.Checked = false;
                 Recalcular();
             };
@@ -751,8 +751,8 @@ namespace EvvoMex
                     Arrancar();
                     // El aviso de versión nueva no puede costarle un segundo al arranque: se baja a
                     // parte y la cinta se pinta en cuanto llega (si no llega, como hasta hoy).
-                    System.Threading.Tasks.Task.Run(delegate { Novedad.Mirar(); })
-                        .ContinueWith(delegate(System.Threading.Tasks.Task t)
+                    Task.Run(delegate { Novedad.Mirar(); })
+                        .ContinueWith(delegate(Task t)
                         {
                             if (IsHandleCreated && !IsDisposed) BeginInvoke((MethodInvoker)PonerNovedad);
                         });
