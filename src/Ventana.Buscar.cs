@@ -213,23 +213,23 @@ namespace EvvoMex
             Config.Familia = gps.EsEvolution13 ? "android/israel" : "wince";
             Registro.Escribir("Familia de mapas: " + Config.Familia);
             EstadoGps(GrisClaro, "CONECTANDO CON EL SERVIDOR…", "Mirando qué actualizaciones hay para tu GPS.");
-            string error2 = null;
+            string errorCatalogo = null;
             await Task.Run(() =>
             {
-                // Any exception is caught inside the task: error2 carries the friendly text and
+                // Any exception is caught inside the task: errorCatalogo carries the friendly text and
                 // ultimoTecnico the detail shown by InfoTecnica.
                 try { Catalogo.Cargar(); }
                 catch (Exception e)
                 {
-                    error2 = Mensajes.Amigable(e);
+                    errorCatalogo = Mensajes.Amigable(e);
                     ultimoTecnico = Mensajes.Tecnico(e);
                     Registro.Escribir("No se pudo cargar el catalogo: " + ultimoTecnico);
                 }
             });
-            if (error2 != null)
+            if (errorCatalogo != null)
             {
-                EstadoGps(Rojo, "SIN CONEXIÓN CON EL SERVIDOR", error2);
-                if (op.Auto) Fallo(error2);
+                EstadoGps(Rojo, "SIN CONEXIÓN CON EL SERVIDOR", errorCatalogo);
+                if (op.Auto) Fallo(errorCatalogo);
                 return null;
             }
 
@@ -414,9 +414,9 @@ namespace EvvoMex
             {
                 var elegidas = lista.CheckedItems.Cast<ZonaEnGps>().ToList();
                 if (elegidas.Count == 0) return;
-                // total2 is summed from the list at the moment of the click, so the confirmation
+                // aQuitar is summed from the list at the moment of the click, so the confirmation
                 // shows exactly what will be removed.
-                long total2 = elegidas.Sum(z => z.Bytes);
+                long aQuitar = elegidas.Sum(z => z.Bytes);
 
                 // Si marca las que tiene instaladas ahora, se le dice claro.
                 var ultimas = elegidas.Where(z => z.EsLaUltima).ToList();
@@ -429,7 +429,7 @@ namespace EvvoMex
                 // No is the default button, because removing keeps no copy.
                 if (MessageBox.Show(f,
                         aviso + "Se van a quitar del GPS: " + string.Join(", ", elegidas.Select(z => z.Texto)) +
-                        " (" + Util.Tam(total2) + ").\n\nNo se guarda copia: si los necesitas, se vuelven a poner con 'Solo algunas zonas'.\n\n¿Quitar?",
+                        " (" + Util.Tam(aQuitar) + ").\n\nNo se guarda copia: si los necesitas, se vuelven a poner con 'Solo algunas zonas'.\n\n¿Quitar?",
                         f.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
                     return;
 
@@ -471,10 +471,9 @@ namespace EvvoMex
             };
 
             // Las zonas con mapas en el GPS, leidas del propio GPS.
-            var g2 = gps;
             // The list is built from what is actually on the unit, with each zone's size, version
             // and whether it is the latest already filled in.
-            var zonas = QuitarPaises.Zonas(g2);
+            var zonas = QuitarPaises.Zonas(gps);
 
             lista.Items.AddRange(zonas.Cast<object>().ToArray());
             // Every zone starts unchecked, so nothing is removed unless the customer marks it.

@@ -170,7 +170,7 @@ namespace EvvoMex
                     HashSet<string> quedan = new HashSet<string>(QuitarPaises.Zonas(gps).Select(delegate(ZonaEnGps z) { return z.Id; }), StringComparer.OrdinalIgnoreCase);
                     for (int i = 0; i < lstZonas.Items.Count; i++)
                     {
-                        string id = ((Ventana.Zona)lstZonas.Items[i]).Id;
+                        string id = ((Zona)lstZonas.Items[i]).Id;
                         // The base zone always stays checked. Every other zone stays checked only
                         // if it is still on the GPS. Ids are compared ignoring case.
                         lstZonas.SetItemChecked(i, id == "0-base" || quedan.Contains(id));
@@ -191,7 +191,7 @@ namespace EvvoMex
                 HashSet<string> quedan = new HashSet<string>(QuitarPaises.Zonas(gps).Select(delegate(ZonaEnGps z) { return z.Id; }), StringComparer.OrdinalIgnoreCase);
                 for (int i = 0; i < lstZonas.Items.Count; i++)
                 {
-                    string id = ((Ventana.Zona)lstZonas.Items[i]).Id;
+                    string id = ((Zona)lstZonas.Items[i]).Id;
                     lstZonas.SetItemChecked(i, id == "0-base" || quedan.Contains(id));
                 }
                 rbZonas.Checked = true;

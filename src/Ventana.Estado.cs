@@ -90,7 +90,7 @@ namespace EvvoMex {
             // nothing behind.
             if (g == null || alDia) return;
 
-            var cambios = new System.Collections.Generic.List<string>();
+            var cambios = new List<string>();
             string version;
             // Versions are compared after SinMarca and ignoring case. A missing version on either
             // side means no notice.
@@ -232,22 +232,22 @@ namespace EvvoMex {
 
         // Coloca las casillas de debajo de los mapas: solo las que hay, de dos en dos.
         private void ColocarOpciones(bool tomtom, bool radares, bool save, bool voces, bool phoneme) {
-            var x = new[] {
+            var casillas = new[] {
                 new KeyValuePair<Control, bool>(chkTomTom, tomtom),
                 new KeyValuePair<Control, bool>(chkSave, save),
                 new KeyValuePair<Control, bool>(chkRadares, radares),
                 new KeyValuePair<Control, bool>(chkVoces, voces),
                 new KeyValuePair<Control, bool>(chkPhoneme, phoneme) };
             int n = 0;
-            foreach (var o in x) if (o.Value) {
-                var poi = o.Key == (Control)chkTomTom;          // la caja de TomTom va entera, ocupa dos casillas
+            foreach (var o in casillas) if (o.Value) {
+                var esTomTom = o.Key == chkTomTom;          // la caja de TomTom va entera, ocupa dos casillas
                 // TomTom takes a whole row, so if it would start in the right column it moves to
                 // the start of the next row and leaves that right slot empty.
-                if (poi && n % 2 == 1) n++;                      // y no empieza a mitad de fila
+                if (esTomTom && n % 2 == 1) n++;                      // y no empieza a mitad de fila
                 // Two columns 262 px apart and rows 24 px high, all scaled. Slot n=3 lands in the
                 // right column of the second row.
                 o.Key.Location = new Point(Esc(20) + (n % 2) * Esc(262), Esc(173) + (n / 2) * Esc(24));
-                n += poi ? 2 : 1;
+                n += esTomTom ? 2 : 1;
             }
             // infoTop is kept unscaled because AjustarInfo passes it through Esc. It counts whole
             // rows rounded up plus a 6 px gap. With three slots used, n=3 gives 173 + 2·24 + 6 =
@@ -282,7 +282,7 @@ namespace EvvoMex {
 
         // Agrupa el resumen por producto: cada producto una vez, con sus países detrás.
         private static string Agrupar(string resumen) {
-            var productos = new System.Collections.Generic.List<KeyValuePair<string, System.Collections.Generic.List<string>>>();
+            var productos = new List<KeyValuePair<string, List<string>>>();
             foreach (var trozo in resumen.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries)) {
                 int p = trozo.IndexOf(" en ", StringComparison.Ordinal);
                 // A single piece without " en " makes the whole summary come back untouched
@@ -291,7 +291,7 @@ namespace EvvoMex {
                 string producto = trozo.Substring(0, p), pais = trozo.Substring(p + 4);
                 // A default KeyValuePair has a null Key, which is how "not found yet" is detected.
                 var actual = productos.FirstOrDefault(x => x.Key == producto);
-                if (actual.Key == null) { actual = new KeyValuePair<string, System.Collections.Generic.List<string>>(producto, new System.Collections.Generic.List<string>()); productos.Add(actual); }
+                if (actual.Key == null) { actual = new KeyValuePair<string, List<string>>(producto, new List<string>()); productos.Add(actual); }
                 actual.Value.Add(pais);
             }
             // Example: "A en X, A en Y, B en Z" becomes "A en X y Y; B en Z". Products keep the
@@ -362,7 +362,7 @@ namespace EvvoMex {
             try {
                 // Checked in order: the drive root, the device root, then the folder holding Igo8.
                 // In each, the folder's own name is tried first, then its direct subfolders.
-                var sitios = new System.Collections.Generic.List<string> {
+                var sitios = new List<string> {
                     Path.GetPathRoot(Path.GetFullPath(g.Igo8)), g.Raiz, Path.GetDirectoryName(g.Igo8) };
                 foreach (var sitio in sitios) {
                     if (sitio == null || !Directory.Exists(sitio)) continue;
@@ -494,8 +494,8 @@ namespace EvvoMex {
                 MaximizeBox = false, MinimizeBox = false };
             int y = 16;
             if (aviso != null) {
-                var avS = new Label { Text = aviso, Location = new Point(16, y), Size = new Size(488, 64), ForeColor = Rojo };
-                dlg.Controls.Add(avS); y += 70;
+                var lblAviso = new Label { Text = aviso, Location = new Point(16, y), Size = new Size(488, 64), ForeColor = Rojo };
+                dlg.Controls.Add(lblAviso); y += 70;
             }
             var lbl = new Label { Text = "Escribe el código que te hemos mandado (ACT-...) o el número de pedido con el que compraste el navegador:", Location = new Point(16, y), Size = new Size(488, 40), ForeColor = Gris };
             var txt = new TextBox { Location = new Point(16, y + 44), Size = new Size(488, 26), Font = new Font("Segoe UI", 12), Text = Pedido.Numero };

@@ -19,18 +19,18 @@ namespace EvvoMex
             // that matches returns true, and an empty list gives false.
             foreach (var g in lista.GroupBy(x => x.Aparato))
             {
-                bool i9 = false, generico = false, luna = false;
+                bool israel = false, generico = false, luna = false;
                 foreach (var x in g)
                 {
                     // This is an else-if chain, so a name that matches iGO_Israel is never tested
                     // against the other names.
-                    if (string.Equals(x.Programa, "iGO_Israel", StringComparison.OrdinalIgnoreCase)) i9 = true;
+                    if (string.Equals(x.Programa, "iGO_Israel", StringComparison.OrdinalIgnoreCase)) israel = true;
                     else if (string.Equals(x.Programa, "iGO_Luna", StringComparison.OrdinalIgnoreCase)) luna = true;
                     else if (string.Equals(x.Programa, "iGO", StringComparison.OrdinalIgnoreCase) || string.Equals(x.Programa, "iGO_Pal", StringComparison.OrdinalIgnoreCase)) generico = true;
                 }
                 // iGO_Luna vetoes the device even when iGO_Israel, iGO or iGO_Pal are also
                 // present.
-                if ((i9 || generico) && !luna) return true;
+                if ((israel || generico) && !luna) return true;
             }
             return false;
         }
@@ -67,16 +67,16 @@ namespace EvvoMex
                                 if (n.StartsWith("EVVOMEX", StringComparison.OrdinalIgnoreCase) || CarpetasDeGps.Contains(n, StringComparer.OrdinalIgnoreCase)) { muestra = true; break; }
                             }
                         if (!muestra) { s.AppendLine("      (es un disco del ordenador: no se miran sus carpetas)"); continue; }
-                        int n2 = 0;
+                        int escritas = 0;
                         foreach (var dir in carpetas)
                         {
                             // The post-increment lets exactly 80 folders be written before the
                             // cut. With 95 folders the line reads "... y 15 carpetas más".
-                            if (n2++ == 80) { s.AppendLine("      ... y " + (carpetas.Length - 80) + " carpetas más"); break; }
+                            if (escritas++ == 80) { s.AppendLine("      ... y " + (carpetas.Length - 80) + " carpetas más"); break; }
                             s.AppendLine("      carpeta: " + Path.GetFileName(dir));
                         }
                     }
-                    catch (Exception e2) { s.AppendLine("      no se ha podido leer: " + e2.Message); }
+                    catch (Exception ex) { s.AppendLine("      no se ha podido leer: " + ex.Message); }
                 }
                 s.AppendLine();
                 s.AppendLine("APARATOS POR EL CABLE (los que salen como reproductor multimedia)");
@@ -89,9 +89,9 @@ namespace EvvoMex
                     var lineas = File.ReadAllLines(Registro.Fichero);
                     // Only the last 300 lines of the log are copied. A shorter log is copied
                     // whole, because the start index never goes below 0.
-                    for (int i2 = Math.Max(0, lineas.Length - 300); i2 < lineas.Length; i2++) s.AppendLine(lineas[i2]);
+                    for (int i = Math.Max(0, lineas.Length - 300); i < lineas.Length; i++) s.AppendLine(lineas[i]);
                 }
-                catch (Exception e3) { s.AppendLine("  no se ha podido leer el registro: " + e3.Message); }
+                catch (Exception ex) { s.AppendLine("  no se ha podido leer el registro: " + ex.Message); }
                 // The fixed file name means each run overwrites the previous report, and it must
                 // match the name quoted in Coletilla.
                 var fich = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "EVVOMEX - que ha visto el programa.txt");
