@@ -30,7 +30,7 @@ namespace EvvoMex
         public string ProgramaSeguridad { get; private set; }
         public long BytesVocesQuitadas { get; private set; }
 
-        const long Margen = 30L * 1024 * 1024;
+        internal const long Margen = 30L * 1024 * 1024;
         static readonly Regex FavoritosRx = new Regex("favo", RegexOptions.IgnoreCase);
         static readonly Regex EspanolRx = new Regex("spa|esp", RegexOptions.IgnoreCase);
 

@@ -431,21 +431,21 @@ namespace EvvoMex
                 long sustituido = plan.BytesQueSeQuitan();
                 long libre = Ficheros.LibreEn(gps.Igo8);
                 // The plan fits only if free space plus what it replaces covers the new bytes plus
-                // a 31457280-byte (30 × 1024 × 1024 = 30 MiB) margin. Example: 2 GiB free, 1 GiB
+                // the 30 MiB of Actualizacion.Margen. Example: 2 GiB free, 1 GiB
                 // replaced and 2.9 GiB needed gives 3 GiB against 2.9 GiB + 30 MiB, so it fits.
-                bool cabe = libre + sustituido >= necesitado + 31457280L;
+                bool cabe = libre + sustituido >= necesitado + Actualizacion.Margen;
                 // Carpetas que sobran: si quitándolas sí cabe, se quitan al actualizar.
                 long quitableSobrante = haySobrantes ? sobrantes.Sum(delegate(Sobrante x) { return x.Bytes; }) : 0;
                 // Unused folders count only when the plan does not fit without them and does fit
                 // with all of them removed. They are never counted just to add slack.
-                bool dejasSobr = !cabe && quitableSobrante > 0 && libre + sustituido + quitableSobrante >= necesitado + 31457280L;
+                bool dejasSobr = !cabe && quitableSobrante > 0 && libre + sustituido + quitableSobrante >= necesitado + Actualizacion.Margen;
                 sobrantesQueEstorban = dejasSobr ? sobrantes : new List<Sobrante>();
                 // The unused folders are added to sustituido so the "replaced" figure and the
                 // shortfall below match what the update will actually remove.
                 if (dejasSobr) { cabe = true; sustituido += quitableSobrante; }
                 // This can come out negative when the plan fits. It is only shown in the "NO CABE"
                 // branches.
-                string faltan = Util.Tam(necesitado + 31457280L - libre - sustituido);
+                string faltan = Util.Tam(necesitado + Actualizacion.Margen - libre - sustituido);
                 string consejo = "Pulsa el botón «Hacer sitio en el GPS», aquí abajo, y quita los países por los que no conduzcas. Así liberas espacio en tu GPS para poder instalar los nuevos.\n"
                     + (plan.TomTom ? "También puedes quitar la marca de «Mapas de Europa de los X-14 A y B»."
                     : rbZonas.Checked ? "También puedes dejar menos países en «Opciones avanzadas»."

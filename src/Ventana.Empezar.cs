@@ -275,10 +275,10 @@ namespace EvvoMex
                 // A free space of 0 means DriveInfo failed, so the check is skipped rather than
                 // blocking; 30 MB is kept as a margin above the size of the programs and the new
                 // packages.
-                if (libreT > 0 && libreT < memoria + 30L * 1024 * 1024)
+                if (libreT > 0 && libreT < memoria + Actualizacion.Margen)
                 { Fallo("La tarjeta no tiene sitio: hacen falta " + Util.Tam(memoria) + " y solo hay " + Util.Tam(libreT) + ". Pon una tarjeta más grande o formatéala."); return; }
                 var necesitaOrd = act.BytesPorDescargar();
-                if (libreOrd > 0 && libreOrd < necesitaOrd + 30L * 1024 * 1024)
+                if (libreOrd > 0 && libreOrd < necesitaOrd + Actualizacion.Margen)
                 { Fallo("No hay sitio en el ordenador para la descarga: hacen falta " + Util.Tam(necesitaOrd) + " y hay " + Util.Tam(libreOrd) + " libres."); return; }
                 // Nothing in internal memory is removed when installing to the card, so no copy of
                 // old maps is needed.
@@ -310,13 +310,13 @@ namespace EvvoMex
             // profile's drive, which may be a different disk.
             long libreOrdenador = new DriveInfo(Path.GetPathRoot(Registro.Carpeta)).AvailableFreeSpace;
             long libreCopiaOrdenador = new DriveInfo(Path.GetPathRoot(carpetaOrd)).AvailableFreeSpace;
-            if (libreOrdenador < bytesNecesarios + 30L * 1024 * 1024)
+            if (libreOrdenador < bytesNecesarios + Actualizacion.Margen)
             { Fallo("No hay sitio en el ordenador para la descarga: hacen falta " + Util.Tam(bytesNecesarios) + " y hay " + Util.Tam(libreOrdenador) + " libres."); return; }
             var mismoDisco = string.Equals(Path.GetPathRoot(carpetaOrd), Path.GetPathRoot(Registro.Carpeta), StringComparison.OrdinalIgnoreCase);
             // When the copy folder and the download folder share a drive, the download's bytes are
             // subtracted first so both don't count the same free space. Example: 10 GB free, 4 GB
             // download, 1 GB saves leaves 10 - 4 - 1 - 0.03 = about 4.97 GB for the old maps.
-            long libreParaCopia = (mismoDisco ? libreCopiaOrdenador - bytesNecesarios : libreCopiaOrdenador) - bytesCopiaSaves - 30L * 1024 * 1024;
+            long libreParaCopia = (mismoDisco ? libreCopiaOrdenador - bytesNecesarios : libreCopiaOrdenador) - bytesCopiaSaves - Actualizacion.Margen;
             if (libreParaCopia < 0) { Fallo("No hay sitio en el ordenador ni para la copia de tu configuración."); return; }
             // The old maps are copied only if what is left covers everything being removed and the
             // SinCopiaMapas option is off; a shortfall alone does not stop the update.
