@@ -9,7 +9,7 @@ namespace EvvoMex
     internal class Opciones
     {
         public bool Auto, Completo, SinMapas, TomTom, Save, Radares, Voces, Phoneme, EnTarjeta, Poi;
-        public bool QuitarSobrantes, SinCopiaMapas, CableMtr;
+        public bool QuitarSobrantes, SinCopiaMapas, CableMtp;
         public string Carpeta, Tarjeta, Montaje;
         // null = no se ha dado; "" = en todos los programas; si no, lista con comas.
         public string SoloRadares, SoloSave, SoloPoi;
@@ -62,7 +62,7 @@ namespace EvvoMex
                     case "/quitarzonas": o.QuitarZonas = Lista(v); break;
                     case "/quitarsobrantes": o.QuitarSobrantes = true; break;
                     case "/sincopiamapas": o.SinCopiaMapas = true; break;
-                    case "/cablemtp": o.CableMtr = true; break;
+                    case "/cablemtp": o.CableMtp = true; break;
                 }
             }
             return o;

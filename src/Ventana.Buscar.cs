@@ -493,7 +493,7 @@ namespace EvvoMex
                 // same folder and cable options as the start.
                 BeginInvoke(new MethodInvoker(() =>
                 {
-                    Buscar(op.Carpeta, op.CableMtr);
+                    Buscar(op.Carpeta, op.CableMtp);
                     RevisarSobrantes();
                 }));
             }

@@ -14,14 +14,14 @@ namespace EvvoMex.Tests
                 "/sinmapas", "/tomtom", "/save", "/radares", "/voces", "/phoneme", "/entarjeta", "/quitarsobrantes",
                 "/sincopiamapas", "/cablemtp", "/loquesea:1" });
             Assert.True(o.Auto && o.Completo && o.SinMapas && o.TomTom && o.Save && o.Radares && o.Voces && o.Phoneme
-                && o.EnTarjeta && o.QuitarSobrantes && o.SinCopiaMapas && o.CableMtr);
+                && o.EnTarjeta && o.QuitarSobrantes && o.SinCopiaMapas && o.CableMtp);
             Assert.Equal("E:\\gps", o.Carpeta);
             Assert.Equal("F:\\", o.Tarjeta);
             Assert.Equal("interna", o.Montaje);
             Assert.False(o.Poi);
 
             var nada = Opciones.Leer(new string[0]);
-            Assert.False(nada.Auto || nada.Completo || nada.CableMtr);
+            Assert.False(nada.Auto || nada.Completo || nada.CableMtp);
             Assert.Null(nada.Carpeta);
             Assert.Null(nada.Montaje);
             Assert.Empty(nada.Zonas);
