@@ -133,7 +133,7 @@ namespace EvvoMex
 
         public static List<Gps> Buscar(IEnumerable<string> raices)
         {
-            var ents = new List<Gps>();
+            var encontrados = new List<Gps>();
             foreach (string raiz0 in raices)
             {
             // The trailing backslash is trimmed so paths compare consistently; a bare drive such
@@ -145,7 +145,7 @@ namespace EvvoMex
             // An X-13 Evolution layout is detected first and takes the whole drive; the general
             // SYS.TXT search is skipped for it.
             var evo = Evolution13(raiz);
-            if (evo != null) { ents.Add(evo); continue; }
+            if (evo != null) { encontrados.Add(evo); continue; }
 
             var sysFuera = new List<string>();
             BuscarSys(raiz, 0, sysFuera);
@@ -165,9 +165,9 @@ namespace EvvoMex
 
             // Los que leen sus mapas de otra carpeta que esta junto a una igo8:
             // se agregan a ese GPS, pero sus mapas no se tocan nunca.
-            var igoudo = new List<ProgramaGps>();
+            var vecinos = new List<ProgramaGps>();
             // The regrouping runs only when some group is an igo8 folder; any other group with the
-            // same parent folder moves to igoudo and is attached later to that igo8 GPS as
+            // same parent folder moves to vecinos and is attached later to that igo8 GPS as
             // untouched.
             if (grupos.Any(gr => EsIgo8(gr.Key)))
             {
@@ -178,7 +178,7 @@ namespace EvvoMex
                     string padre = Path.GetDirectoryName(gr.Key);
                     if (grupos.Any(o => EsIgo8(o.Key) && string.Equals(
                         Path.GetDirectoryName(o.Key), padre, StringComparison.OrdinalIgnoreCase)))
-                    { igoudo.AddRange(gr); grupos.Remove(gr); }
+                    { vecinos.AddRange(gr); grupos.Remove(gr); }
                 }
             }
 
@@ -200,7 +200,7 @@ namespace EvvoMex
                 // Los programas que leen sus mapas de otra carpeta junto a esta:
                 // solo se actualiza iGO8, esos mapas no se tocan.
                 bool dentro(ProgramaGps p) { return string.Equals(Path.GetDirectoryName(IgoDe(p)), padre, StringComparison.OrdinalIgnoreCase); }
-                foreach (var p in igoudo.Where(dentro))
+                foreach (var p in vecinos.Where(dentro))
                 { gps.Programas.Add(p); gps.NoSeTocan.Add(p);
                   Registro.Escribir(p.Nombre + " lee sus mapas de " + IgoDe(p) + ": solo se actualiza iGO8, esos mapas no se tocan"); }
 
@@ -226,10 +226,10 @@ namespace EvvoMex
                 Registro.Escribir("GPS: " + gps.Igo8 + " | programas: " + string.Join(", ",
                     gps.Programas.Select(p => p.Nombre + (p.EsPal ? " (Pal)" : ""))) +
                     " | iGO8 " + (gps.Version8 ?? "?") + (gps.Igo9 != null ? " | iGO9 " + (gps.Version9 ?? "?") : ""));
-                ents.Add(gps);
+                encontrados.Add(gps);
             }
             }
-            return ents;
+            return encontrados;
         }
 
         static string IgoDe(ProgramaGps p)
