@@ -35,10 +35,10 @@ namespace EvvoMex
             if (trabajando) return;
             // With the advanced options window open, messages and dialogs are owned by it so they
             // appear over it, not behind it.
-            var owner = formAvanzadas.Visible ? (IWin32Window)formAvanzadas : this;
+            var dueno = formAvanzadas.Visible ? (IWin32Window)formAvanzadas : this;
             if (gps == null)
             {
-                MessageBox.Show(owner, "Primero conecta el GPS con el cable y espera a que el programa lo encuentre.\n\n"
+                MessageBox.Show(dueno, "Primero conecta el GPS con el cable y espera a que el programa lo encuentre.\n\n"
                     + "Sin GPS no se puede saber qué mapas tiene ni cuánto sitio libera cada uno.",
                     Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -50,7 +50,7 @@ namespace EvvoMex
                 // When there are no countries to remove but there are unused folders, this goes
                 // straight to the folder screen instead of an empty list.
                 if (hayCarpetas) RevisarSobrantes();
-                else MessageBox.Show(owner, "Este GPS solo tiene la Base: no hay países que quitar.",
+                else MessageBox.Show(dueno, "Este GPS solo tiene la Base: no hay países que quitar.",
                     Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
@@ -183,7 +183,7 @@ namespace EvvoMex
             };
             // ShowDialog blocks until the form closes, and using disposes it afterwards even
             // though the worker's callback also closes it.
-            using (f) f.ShowDialog(owner);
+            using (f) f.ShowDialog(dueno);
             // quitado is set only by a completed removal, so closing with Cancelar leaves the main
             // window's choices untouched.
             if (quitado && gps != null)
@@ -404,7 +404,7 @@ namespace EvvoMex
             string poiTexto = null;
             // LeerEleccion is used here only for the POI summary. The label is hidden on GPS units
             // with TienePal.
-            if (hayPoi) { Actualizacion pp = LeerEleccion(); poiTexto = pp.Poi ? "POI nuevos: " + Agrupar(pp.ResumenPoi()) : "POI: no se tocan"; }
+            if (hayPoi) { Actualizacion eleccion = LeerEleccion(); poiTexto = eleccion.Poi ? "POI nuevos: " + Agrupar(eleccion.ResumenPoi()) : "POI: no se tocan"; }
             lblPoiResumen.Text = poiTexto ?? "";
             lblPoiResumen.Visible = poiTexto != null && !gps.TienePal;
             // Si se instala en la tarjeta, el espacio del GPS no se calcula: se copia todo a la tarjeta.

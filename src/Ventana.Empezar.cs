@@ -334,14 +334,14 @@ namespace EvvoMex
                 {
                     // X-13 P: los mapas nuevos necesitan licencia y no tiene. Se le deja elegir
                     // a él: no pasar de tenerlo a no tenerlo sin saber que ha pasado.
-                    var de = ""; Catalogo.VersionMapas.TryGetValue("igo8", out de);
-                    var loQue = ""; Catalogo.VersionMapas.TryGetValue("licencia_pal", out loQue);
+                    var mapasNuevos = ""; Catalogo.VersionMapas.TryGetValue("igo8", out mapasNuevos);
+                    var mapasConLicencia = ""; Catalogo.VersionMapas.TryGetValue("licencia_pal", out mapasConLicencia);
                     var queHace = MessageBox.Show(this,
                         "TU X-13 P DEJARÁ DE FUNCIONAR\n\n"
-                        + "Los mapas " + Util.VersionBonita(de) + " necesitan una licencia del fabricante del navegador que el X-13 P no tiene. "
+                        + "Los mapas " + Util.VersionBonita(mapasNuevos) + " necesitan una licencia del fabricante del navegador que el X-13 P no tiene. "
                         + "No depende de nosotros y no sabemos cuándo llegará: la mandan muy de tarde en tarde.\n\n"
                         + "Lo hemos comprobado en un GPS: con estos mapas el X-13 P no arranca. Los demás programas de tu GPS funcionarán con normalidad.\n\n"
-                        + "Los mapas que tienes ahora, " + Util.VersionBonita(loQue) + ", SÍ tienen licencia y el X-13 P va bien.\n\n"
+                        + "Los mapas que tienes ahora, " + Util.VersionBonita(mapasConLicencia) + ", SÍ tienen licencia y el X-13 P va bien.\n\n"
                         + "   SÍ  ·  actualizar igual (el X-13 P dejará de funcionar)\n"
                         + "   NO  ·  dejar los mapas como están y poner solo lo demás\n"
                         + "   CANCELAR  ·  no hacer nada",
