@@ -73,8 +73,8 @@ namespace EvvoMex
         LineaEstado lblEstado;
         LinkLabel lnkPedido, lnkTecnico, lnkManual, lnkCarpeta, lnkCopia;
         Button btnNovedad, btnBuscar, btnTienda, btnActualizar, btnCancelar;
-        BotonSecundario btnSobrantes, btnBorrarDescargas, lnkAvanzadas, lnkLimpiar, btnQuitarPaises;
-        Insignia lblPunto, insResultado;
+        BotonSecundario btnSobrantes, btnBorrarDescargas, btnAvanzadas, btnLimpiar, btnQuitarPaises;
+        Insignia insEstadoGps, insResultado;
         TarjetaVisual cardAct, cardResultado;
         Panel cardOferta, lienzo;
         OpcionUnica rbCompleto, rbZonas, rbNada, rbSoloRadares, rbSoloSave, rbSoloPoi;

@@ -257,7 +257,7 @@ namespace EvvoMex
                     // The card path restores the same controls as an idle window, so stopping here
                     // leaves the buttons usable again.
                     trabajando = false; BotonPrincipal(0);
-                    lnkAvanzadas.Enabled = btnBuscar.Enabled = lnkCarpeta.Enabled = true;
+                    btnAvanzadas.Enabled = btnBuscar.Enabled = lnkCarpeta.Enabled = true;
                     btnQuitarPaises.Enabled = (gps != null);
                     btnQuitarPaises.Visible = true;
                     cardAct.Enabled = true;

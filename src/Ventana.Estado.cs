@@ -52,7 +52,7 @@ namespace EvvoMex {
 
         // Título y explicación de qué pasa con el GPS.
         private void EstadoGps(Color color, string titulo, string ayudaTexto) {
-            lblPunto.Poner(color, SimboloDe(color));
+            insEstadoGps.Poner(color, SimboloDe(color));
             // Light grey is too faint for the title text, so it uses plain grey.
             lblEstadoGps.ForeColor = color == GrisClaro ? Gris : color;
             lblEstadoGps.Text = titulo;
@@ -225,7 +225,7 @@ namespace EvvoMex {
         }
 
         private void TituloGps(Color color, string titulo) {
-            lblPunto.Poner(color, SimboloDe(color));
+            insEstadoGps.Poner(color, SimboloDe(color));
             lblEstadoGps.ForeColor = color;
             lblEstadoGps.Text = titulo;
         }

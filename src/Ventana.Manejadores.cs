@@ -200,10 +200,10 @@ namespace EvvoMex
       // The path is quoted so folders with spaces open correctly.
       if (act!=null && act.CarpetaCopia!=null) Process.Start ("explorer.exe", "\""+act.CarpetaCopia+"\"");
     }
-    void lnkLimpiar_Click(object sender, EventArgs e) {
+    void btnLimpiar_Click(object sender, EventArgs e) {
       Limpiar();
     }
-    void lnkAvanzadas_Click(object sender, EventArgs e) {
+    void btnAvanzadas_Click(object sender, EventArgs e) {
       AbrirAvanzadas();
     }
     void btnCancelar_Click(object sender, EventArgs e) {

@@ -119,10 +119,10 @@ namespace EvvoMex
             // ----------------- lo primero: el estado del GPS ---------------
             TarjetaVisual cardGps = Carta(20, 72, 540, 318, "ESTADO DEL GPS", Estilo.Mapa);
 
-            lblPunto = new Insignia();                        // anillo fino con el estado del GPS
-            lblPunto.Location = new Point(18, 36);
-            lblPunto.Size = new Size(46, 46);
-            lblPunto.Poner(GrisClaro, Estilo.Usb);
+            insEstadoGps = new Insignia();                        // anillo fino con el estado del GPS
+            insEstadoGps.Location = new Point(18, 36);
+            insEstadoGps.Size = new Size(46, 46);
+            insEstadoGps.Poner(GrisClaro, Estilo.Usb);
 
             lblEstadoGps = new Label();
             lblEstadoGps.Text = "CONECTA TU GPS";
@@ -153,7 +153,7 @@ namespace EvvoMex
             linea.BackColor = Borde;
             linea.Tag = "fijo";
 
-            cardGps.Controls.AddRange(new Control[] { lblPunto, lblEstadoGps, lblModeloGrande, lblAyudaGps, linea });
+            cardGps.Controls.AddRange(new Control[] { insEstadoGps, lblEstadoGps, lblModeloGrande, lblAyudaGps, linea });
 
             // El valor va en su propia línea bajo el nombre y se recorta con puntos si no cabe.
             for (int i = 0; i < datos.Length; i++)
@@ -456,17 +456,17 @@ namespace EvvoMex
             cardResultado.Controls.Add(lblNovedad);
             lblNovedad.BringToFront();
 
-            lnkAvanzadas = new BotonSecundario();
-            lnkAvanzadas.Text = "Opciones avanzadas";
-            lnkAvanzadas.Icono = MasIconos.Ajustes;
-            lnkAvanzadas.Location = new Point(580, 664);
-            lnkAvanzadas.Size = new Size(200, 32);
+            btnAvanzadas = new BotonSecundario();
+            btnAvanzadas.Text = "Opciones avanzadas";
+            btnAvanzadas.Icono = MasIconos.Ajustes;
+            btnAvanzadas.Location = new Point(580, 664);
+            btnAvanzadas.Size = new Size(200, 32);
 
-            lnkLimpiar = new BotonSecundario();
-            lnkLimpiar.Text = "Liberar espacio en el ordenador";
-            lnkLimpiar.Icono = MasIconos.Limpiar;
-            lnkLimpiar.Location = new Point(18, 250);
-            lnkLimpiar.Size = new Size(380, 32);
+            btnLimpiar = new BotonSecundario();
+            btnLimpiar.Text = "Liberar espacio en el ordenador";
+            btnLimpiar.Icono = MasIconos.Limpiar;
+            btnLimpiar.Location = new Point(18, 250);
+            btnLimpiar.Size = new Size(380, 32);
 
             btnCancelar = Boton("Cancelar la actualización", 856, 660, 244, 40, Rojo, 10.5f, MasIconos.Cancelar);
             btnCancelar.Visible = false;
@@ -485,7 +485,7 @@ namespace EvvoMex
             lienzo.Location = new Point(0, 0);
             lienzo.Size = Diseno;
             lienzo.BackColor = Fondo;
-            lienzo.Controls.AddRange(new Control[] { cabecera, cardGps, cardAct, cardProc, btnActualizar, cardResultado, btnQuitarPaises, lnkAvanzadas, btnCancelar });
+            lienzo.Controls.AddRange(new Control[] { cabecera, cardGps, cardAct, cardProc, btnActualizar, cardResultado, btnQuitarPaises, btnAvanzadas, btnCancelar });
             Controls.Add(lienzo);
 
             ApuntarDiseno(lienzo);
@@ -532,10 +532,10 @@ namespace EvvoMex
             Button btnOk = Boton("Aceptar", 18, 322, 784, 36, Azul, 10.5f, null);
             btnOk.DialogResult = DialogResult.OK;
 
-            formAvanzadas.Controls.AddRange(new Control[] { lblZonas, lstZonas, lnkLimpiar, chkTarjeta, lblPoi, btnOk });
+            formAvanzadas.Controls.AddRange(new Control[] { lblZonas, lstZonas, btnLimpiar, chkTarjeta, lblPoi, btnOk });
 
-            lnkLimpiar.Click += delegate { Limpiar(); };
-            lnkAvanzadas.Click += delegate { AbrirAvanzadas(); };
+            btnLimpiar.Click += delegate { Limpiar(); };
+            btnAvanzadas.Click += delegate { AbrirAvanzadas(); };
             btnCancelar.Click += delegate { CancelarActualizacion(); };
             btnSobrantes.Click += delegate { RevisarSobrantes(); };
             btnTienda.Click += delegate {

@@ -161,7 +161,7 @@ namespace EvvoMex
             btnBuscar.Enabled = false;
             btnActualizar.Enabled = false;
             lnkCarpeta.Enabled = false;
-            lnkAvanzadas.Enabled = false;
+            btnAvanzadas.Enabled = false;
             btnQuitarPaises.Enabled = false;
             BotonPrincipal(1);
             act.PrepararCancelar();
@@ -225,7 +225,7 @@ namespace EvvoMex
             Actualizacion.BarrerLoNuestro();
             btnCancelar.Visible = false; btnQuitarPaises.Visible = true;
             BotonPrincipal(error == null ? 2 : 0);
-            lnkAvanzadas.Enabled = true; btnQuitarPaises.Enabled = gps != null;
+            btnAvanzadas.Enabled = true; btnQuitarPaises.Enabled = gps != null;
             InfoTecnica();
             if (act.CarpetaCopia != null && Directory.Exists(act.CarpetaCopia))
             {
