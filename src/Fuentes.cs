@@ -17,7 +17,7 @@ namespace EvvoMex
         public int LeerMs = 60000;
         public int Reintentos = 2;
         public bool Trozos = true;
-        public System.DateTime Descanso = System.DateTime.MinValue;
+        public DateTime Descanso = DateTime.MinValue;
     }
 
     internal static class Fuentes

@@ -119,13 +119,13 @@ namespace EvvoMex
             if (mtp)
             {
                 Registro.Escribir("--- Prueba de deteccion Android por cable (MTP) ---");
-                System.Collections.Generic.List<ProgramaMtp> ps = null;
+                System.Collections.Generic.List<ProgramaMtp> programas = null;
                 // Blocks until the search ends; the search runs on a worker task and Main stays on
                 // the STA thread.
-                System.Threading.Tasks.Task.Run(() => { ps = Mtp.BuscarSta(); }).Wait();
-                Registro.Escribir("Android encontrados por cable: " + ps.Count);
-                foreach (var x in ps) Registro.Escribir("  " + x.Aparato + " / " + x.Programa + " (" + x.Tipo + ") - " + x.Mapas + " mapas - " + x.Version);
-                return ps.Count > 0 ? 0 : 1;
+                System.Threading.Tasks.Task.Run(() => { programas = Mtp.BuscarSta(); }).Wait();
+                Registro.Escribir("Android encontrados por cable: " + programas.Count);
+                foreach (var x in programas) Registro.Escribir("  " + x.Aparato + " / " + x.Programa + " (" + x.Tipo + ") - " + x.Mapas + " mapas - " + x.Version);
+                return programas.Count > 0 ? 0 : 1;
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
